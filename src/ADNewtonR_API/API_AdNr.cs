@@ -1,6 +1,4 @@
 using FAF.DataStructure;
-using FormAndForce;
-using FormAndForce_GH.Forms;
 using QuotientGraph;
 
 namespace ADNewtonR_API

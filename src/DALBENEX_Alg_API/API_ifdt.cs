@@ -2,24 +2,15 @@
 #pragma warning disable
 using System;
 using System.Runtime.CompilerServices;
-using static DALBENEX_Alg_API.AlgorithmHelper;
 using System.Diagnostics.CodeAnalysis;
 
-using Microsoft.VisualBasic.CompilerServices;
 
 using Rhino;
 using Rhino.Geometry;
 
-using Eigen;
-using Eigen.Superlinear;
 using QuotientGraph;
 using FAF.DataStructure;
-using FormAndForce.sundry;
 
-using static FAF.Diagram.GlobalState;
-using static FAF.ExportFunc.UI;
-using static FormAndForce.sundry.Actions;
-using static FormAndForce.Parameters;
 
 namespace DALBENEX_Alg_API
 {

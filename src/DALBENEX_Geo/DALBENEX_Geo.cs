@@ -7,7 +7,6 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Rhino;
 using KangarooSolver;
-using KangarooSolver.Goals;
 using static DALBENEX_Geo.Utilize;
 using System.Windows.Forms;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FAF.DataStructure;
 using KangarooSolver;
-using Physical;
+using static DALBENEX_Geo.Physical;
 using QuotientGraph;
 using QGraph_Instance;
 using Rhino.Geometry;

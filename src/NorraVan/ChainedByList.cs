@@ -69,7 +69,7 @@ public sealed record VertexTargetConstraint(int VertexId, Vector3d Target, Const
 
     public DesignConstraintLinearization Linearize(DesignEvaluationContext context, DesignStage stage)
     {
-        int vertex = context.VertexIndex(VertexId, movable: true);
+        int vertex = context.VertexIndex(VertexId, requireFree: true);
         // Residual is one vector per axis, so the Jacobian for each row is one on that axis's
         // variable of the vertex.
         Vector3d value = context.Vertices[vertex] - context.ToSolverPoint(Target);
@@ -88,7 +88,7 @@ public sealed record VertexOnPlaneConstraint(int VertexId, Plane3d Plane, Constr
 
     public DesignConstraintLinearization Linearize(DesignEvaluationContext context, DesignStage stage)
     {
-        int vertex = context.VertexIndex(VertexId, movable: true);
+        int vertex = context.VertexIndex(VertexId, requireFree: true);
         // The normal is made unit length so the residual is the signed distance from the plane.
         Vector3d normal = DesignTermMath.Unit(Plane.Normal, "Plane normal");
         Vector3d delta = context.Vertices[vertex] - context.ToSolverPoint(Plane.Origin);
@@ -107,7 +107,7 @@ public sealed record VertexOnLineConstraint(int VertexId, Line3d Line, Constrain
 
     public DesignConstraintLinearization Linearize(DesignEvaluationContext context, DesignStage stage)
     {
-        int vertex = context.VertexIndex(VertexId, movable: true);
+        int vertex = context.VertexIndex(VertexId, requireFree: true);
         // Two directions across the line; both offsets being zero keeps the point on the line
         // while it slides freely along it.
         var (first, second) = DesignTermMath.NormalBasis(Line.Direction);

@@ -45,7 +45,7 @@ internal static class DesignTermMath
         }
     }
 
-    public static double[,] VertexRows(DesignEvaluationContext context, int vertex, IReadOnlyList<Vector3d> directions)
+    public static double[,] VertexRows(DesignEvaluationContext context, int vertex, params IReadOnlyList<Vector3d> directions)
     {
         // Each row holds one direction as the coefficients of a single free vertex position.
         var jacobian = new double[directions.Count, 3 * context.FreeVertexCount];

@@ -8,6 +8,7 @@ namespace NorraVan
     [Flags]
     public enum DesignStage
     {
+        None = 0,
         Harmonization = 1 << 0,
         Transformation = 1 << 1,
     }

@@ -21,7 +21,7 @@ namespace NorraVan
             DesignEvaluationContext context,
             DesignStage stage)
         {
-            int vertex = context.VertexIndex(VertexId, includeFixed: true);
+            int vertex = context.VertexIndex(VertexId, requireFree: false);
             // Projection runs in model coordinates, and the closest point is mapped back into
             // solver coordinates before the difference is taken.
             if (!Curve.TryClosestPoint(context.ToModelPoint(context.Vertices[vertex]), out Vector3d closest, out Vector3d tangent))
@@ -65,7 +65,7 @@ namespace NorraVan
             // twice in the centroid.
             int[] indices = VertexIds
                 .Distinct()
-                .Select(id => context.VertexIndex(id, includeFixed: false))
+                .Select(id => context.VertexIndex(id, requireFree: true))
                 .ToArray();
             // Three distinct points always fit a plane exactly; fewer leave the normal undefined.
             if (indices.Length < 3) throw new ArgumentException("Coplanar points requires at least three distinct vertices.", nameof(VertexIds));
@@ -127,10 +127,10 @@ namespace NorraVan
 
             // Equal lower and upper bounds turn the force row into an equality at the target.
             return new DesignConstraintLinearization(
-                values: [context.Forces[edge]],
-                jacobian: jacobian,
-                lower: [solverTarget],
-                upper: [solverTarget]);
+                Values: [context.Forces[edge]],
+                Jacobian: jacobian,
+                LowerBounds: [solverTarget],
+                UpperBounds: [solverTarget]);
         }
     }
 
@@ -158,10 +158,10 @@ namespace NorraVan
             double[,] jacobian = new double[1, context.VariableCount(stage)];
             jacobian[0, edge] = 1.0;
             return new DesignConstraintLinearization(
-                values: [context.Forces[edge]],
-                jacobian: jacobian,
-                lower: [context.ToSolverForce(Minimum)],
-                upper: [context.ToSolverForce(Maximum)]);
+                Values: [context.Forces[edge]],
+                Jacobian: jacobian,
+                LowerBounds: [context.ToSolverForce(Minimum)],
+                UpperBounds: [context.ToSolverForce(Maximum)]);
         }
     }
 }

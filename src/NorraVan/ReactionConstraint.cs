@@ -27,7 +27,7 @@ public sealed record ReactionConstraint(
     /// <inheritdoc />
     public DesignConstraintLinearization Linearize(DesignEvaluationContext context, DesignStage stage)
     {
-        int vertex = context.VertexIndex(VertexId, allowAnchorVertex: false);
+        int vertex = context.VertexIndex(VertexId, requireFree: false);
         // Indices at or above FreeVertexCount are supports, so this rejects any free vertex.
         if (vertex < context.FreeVertexCount)
             throw new ArgumentException($"Vertex {VertexId} is not a support.", nameof(VertexId));

@@ -113,9 +113,9 @@ internal static class TransformationSolver
             for (var edge = 0; edge < scaledForces.Length; edge++)
             {
                 var value = state.Forces[edge] * ell[edge];
-                // BareissJacobian keeps force times ell unchanged. The other block mode also
+                // Kq keeps force times ell unchanged. The other block mode also
                 // multiplies by (1 − v²) for the current axis component.
-                scaledForces[edge] = mode == TransformationMode.BareissJacobian
+                scaledForces[edge] = mode == TransformationMode.Kq
                     ? value
                     : value * (1.0 - vectors[axis][edge] * vectors[axis][edge]);
             }

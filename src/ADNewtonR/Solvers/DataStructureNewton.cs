@@ -416,9 +416,9 @@ public static class DataStructureNewton
         NewtonTopology? topology)
     {
         if (topology is null)
-            return NewtonTopology.Prepare(data, allowForceChange, localizedTerms: null);
+            return NewtonTopology.Prepare(data, allowForceChange, additionalMovableVertices: null);
 
-        if (!topology.IsCompatible(data, allowForceChange, localizedTerms: null))
+        if (!topology.IsCompatible(data, allowForceChange, additionalMovableVertices: null))
             throw new ArgumentException("The supplied NewtonTopology is not compatible with the structure or options.", nameof(topology));
 
         return topology;
