@@ -19,7 +19,7 @@ public sealed class LineChartAttributes : EmbeddedPanelAttributes<LineChartSetti
         "Chart settings",
         CreateToggles(),
         CreateSliders(),
-        kind => settingsChanged(kind != PanelChangeKind.RecomputeOnly)) {
+        kind => settingsChanged(kind != PanelChangeKind.Preview)) {
   }
 
   protected override bool IsPanelExpanded {

@@ -20,7 +20,7 @@ public sealed class ModelDisplayAttributes : EmbeddedPanelAttributes<DisplaySett
         title,
         CreateToggles(),
         CreateSliders(),
-        kind => settingsChanged(kind != PanelChangeKind.RecomputeOnly)) {
+        kind => settingsChanged(kind != PanelChangeKind.Preview)) {
   }
 
   /// <summary>

@@ -297,7 +297,7 @@ public static class Res_Graph
             plane.PointAt(right, top) + towardEye,
             plane.PointAt(left, top) + towardEye
         ];
-        args.Display.DrawPolygon(points, color, fill: true);
+        args.Display.DrawPolygon(points, color, filled: true);
     }
 
     private static void DrawGrid(

@@ -718,13 +718,13 @@ public class Model
         }
 
         BarJointFrame frame = new(
-            V_all: V_all,
-            Vf_N: freeRawInds.Count,
-            EdgeLns: EdgeLns,
-            EdgeFs: EdgeFs,
-            LoadVecs: LoadVecs,
-            S_fixed: S_fixed,
-            Tolerance: Tolerance);
+            vAll: V_all,
+            freeCount: freeRawInds.Count,
+            edgeLns: EdgeLns,
+            edgeFs: EdgeFs,
+            loadVecs: LoadVecs,
+            sFixed: S_fixed,
+            tol: Tolerance);
 
         LoadIds.AddRange(LoadRowIds.Select(row => new List<string>(row)));
         foreach (var pair in SupportRowIds)

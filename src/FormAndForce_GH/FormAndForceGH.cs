@@ -11,14 +11,13 @@ using FAF_kernel;
 using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Types;
 using QuotientGraph;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Render;
 using Sys = FAF_kernel.Sys;
+using Helper = FAF_kernel.Helper;
 
 namespace FormAndForce_GH
 {

@@ -123,6 +123,40 @@ namespace Rhino.Geometry
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
     }
 
+    public abstract class Curve
+    {
+        public abstract bool IsValid { get; }
+        public abstract Curve DuplicateCurve();
+        public abstract bool ClosestPoint(Point3d testPoint, out double t);
+        public abstract Point3d PointAt(double t);
+        public abstract Vector3d TangentAt(double t);
+    }
+
+    /// <summary>A straight curve over the parameter range 0 to 1.</summary>
+    public sealed class LineCurve : Curve
+    {
+        private readonly Line _line;
+
+        public LineCurve(Line line) { _line = line; }
+
+        public override bool IsValid => _line.IsValid;
+        public override Curve DuplicateCurve() => new LineCurve(_line);
+        public override Point3d PointAt(double t) => _line.PointAt(t);
+        public override Vector3d TangentAt(double t)
+        {
+            var tangent = _line.Direction;
+            tangent.Unitize();
+            return tangent;
+        }
+
+        public override bool ClosestPoint(Point3d testPoint, out double t)
+        {
+            var d = _line.Direction;
+            t = d.SquareLength > 0 ? Math.Max(0, Math.Min(1, (testPoint - _line.From) * d / d.SquareLength)) : 0;
+            return IsValid;
+        }
+    }
+
     public struct BoundingBox
     {
         public Point3d Min, Max;

@@ -1,0 +1,143 @@
+// The start: plays Grasshopper's part and no more. It places the plug-in's real components in a
+// stand-in document, puts data on their inputs, wires them, runs solutions, clicks their canvas
+// controls where they are drawn, prints every output and runtime message, and saves canvas.png
+// and viewport.png.
+using System.Drawing;
+using System.Windows.Forms;
+using FormAndForce_GH;
+using GH_IO.Serialization;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Attributes;
+using Rhino.Display;
+using Rhino.Geometry;
+
+var doc = new GH_Document();
+var canvas = new GH_Canvas(doc, 1400, 900);
+
+// A three-node arch between two pinned supports, every node loaded downward.
+var points = new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 1), new Point3d(2, 0, 1.5), new Point3d(3, 0, 1), new Point3d(4, 0, 0) };
+var bar = Place(new Bar(), 20, 20);
+Input(bar, 0, Enumerable.Range(0, 4).Select(i => (object)new Line(points[i], points[i + 1])).ToArray());
+Input(bar, 1, "B");
+Input(bar, 3, -1.0);
+var load = Place(new Load(), 20, 140);
+Input(load, 0, points[1], points[2], points[3]);
+Input(load, 1, new Vector3d(0, 0, -1));
+Input(load, 2, "L");
+var support = Place(new Support(), 20, 260);
+Input(support, 0, points[0], points[4]);
+Input(support, 1, "S");
+var model = Place(new ModelConst(), 220, 60);
+Wire(bar, 0, model, 0);
+Wire(load, 0, model, 1);
+Wire(support, 0, model, 2);
+doc.NewSolution(false);
+foreach (var component in new GH_Component[] { bar, load, support, model }) Print(component);
+
+// The model's "preview setting" panel: click the Edge IDs toggle, drag the Load scale slider.
+var settings = ((ModelConst)model).Display;
+canvas.Click(PanelToggle(model, 0, 1));
+Console.WriteLine($"Clicked 'Edge IDs': ShowEdgeIds = {settings.ShowEdgeIds}");
+DragSlider(model, 0, 5, 2, 0.8);
+Console.WriteLine($"Dragged 'Load scale' to 80 %: LoadScale = {settings.LoadScale:0.00}");
+canvas.Click(PanelToggle(model, 0, 1));
+Console.WriteLine($"Clicked 'Edge IDs' again: ShowEdgeIds = {settings.ShowEdgeIds}");
+
+// The context menu, as the host builds it on a right click.
+var menu = model.BuildContextMenu();
+PrintMenu(menu.Items, "  ");
+var display = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Display parameters");
+var loadArrows = display.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Load arrows");
+loadArrows.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Start at action point").PerformClick();
+Console.WriteLine($"Menu 'Load arrows > Start at action point': LoadArrowPlacement = {settings.LoadArrowPlacement}");
+
+// Write then Read into a fresh component.
+var chunk = new GH_Chunk();
+model.Write(chunk);
+var restored = new ModelConst();
+restored.Read(chunk);
+Console.WriteLine($"Write/Read: {chunk.ItemCount} items; LoadScale {restored.Display.LoadScale:0.00}, " +
+    $"LoadArrowPlacement {restored.Display.LoadArrowPlacement}, Tolerance {restored.Tolerance}");
+
+Save();
+
+T Place<T>(T component, float x, float y) where T : GH_Component
+{
+    doc.AddObject(component, new PointF(x, y));
+    return component;
+}
+
+void Input(GH_Component component, int index, params object[] values) => ((GH_Param)component.Params.Input[index]).SetPersistentData(values);
+
+void Wire(GH_Component from, int output, GH_Component to, int input) => ((GH_Param)to.Params.Input[input]).AddSource(from.Params.Output[output]);
+
+void Print(GH_Component component)
+{
+    Console.WriteLine($"== {component.Name}");
+    foreach (var output in component.Params.Output)
+        Console.WriteLine($"  {output.Name}: {string.Join("; ", output.VolatileData.Select(Text))}");
+    foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
+        foreach (var message in component.RuntimeMessages(level)) Console.WriteLine($"  [{level}] {message}");
+}
+
+static string Text(object item) => item switch
+{
+    double d => d.ToString("0.####"),
+    Vector3d v => $"({v.X:0.###}, {v.Y:0.###}, {v.Z:0.###})",
+    Point3d p => $"({p.X:0.###}, {p.Y:0.###}, {p.Z:0.###})",
+    Line l => $"{Text(l.From)}-{Text(l.To)}",
+    FAF_kernel.Bar b => $"{b.Id}:{Text(b.StartPoint)}-{Text(b.EndPoint)} F={b.Force:0.###}",
+    FAF_kernel.Load l => $"{l.Id}:{Text(l.ActingPoint)} {Text(l.LoadVector)}",
+    FAF_kernel.Supp s => $"{s.Id}:{Text(s.ActingPoint)} fix={string.Concat(s.Constraints.Select(c => c ? 1 : 0))}",
+    _ => item.ToString()!.TrimEnd(),
+};
+
+void PrintMenu(ToolStripItemCollection items, string indent)
+{
+    foreach (ToolStripItem item in items)
+    {
+        if (item is ToolStripSeparator) continue;
+        Console.WriteLine($"{indent}{item.Text}");
+        if (item is ToolStripMenuItem sub) PrintMenu(sub.DropDownItems, indent + "  ");
+    }
+}
+
+// Where an embedded panel draws its rows: header 4 below the component, panel 3 below that, rows
+// from 7 inside it (tabs 30, toggles 23, sliders 43 high, the rail 14 above a slider's bottom).
+RectangleF Content(GH_Component component)
+{
+    var attributes = (GH_ComponentAttributes)component.Attributes;
+    attributes.PerformLayout();
+    return attributes.ContentBox;
+}
+
+float PanelTop(GH_Component component) => Content(component).Bottom + 4 + 24 + 3 + 7;
+
+PointF PanelToggle(GH_Component component, int tabs, int toggle) =>
+    new(Content(component).Left + 30, PanelTop(component) + tabs * 30 + toggle * 23 + 11);
+
+void DragSlider(GH_Component component, int rowsAbove, int togglesAbove, int slider, double fraction)
+{
+    var box = Content(component);
+    float width = Math.Max(box.Width, 220);
+    float y = PanelTop(component) + rowsAbove * 30 + togglesAbove * 23 + slider * 43 + 43 - 14 + 1;
+    float left = box.Left + 14, right = box.Left + width - 14;
+    canvas.MouseDown(new PointF(left, y));
+    canvas.MouseMove(new PointF(left + (right - left) * 0.5f, y));
+    canvas.MouseUp(new PointF(left + (right - left) * (float)fraction, y));
+}
+
+void Save()
+{
+    canvas.Refresh();
+    canvas.Bitmap.Save("canvas.png");
+    using var viewport = new Bitmap(900, 650);
+    using (var graphics = Graphics.FromImage(viewport))
+    {
+        graphics.Clear(Color.White);
+        doc.DrawViewport(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 900, 650), Vector3d.XAxis, Vector3d.ZAxis)));
+    }
+    viewport.Save("viewport.png");
+    Console.WriteLine("Saved canvas.png and viewport.png");
+}

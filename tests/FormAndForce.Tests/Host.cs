@@ -1,0 +1,59 @@
+using System.Drawing;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Attributes;
+using Rhino.Geometry;
+
+namespace FormAndForce.Tests;
+
+/// <summary>Places real components in the stand-in document the way the example does.</summary>
+internal sealed class Host
+{
+    public readonly GH_Document Doc = new();
+    public readonly GH_Canvas Canvas;
+
+    public Host() { Canvas = new GH_Canvas(Doc, 1200, 900); }
+
+    public T Place<T>(T component, float x = 0, float y = 0) where T : GH_Component
+    {
+        Doc.AddObject(component, new PointF(x, y));
+        return component;
+    }
+
+    public void Input(GH_Component component, int index, params object[] values) =>
+        ((GH_Param)component.Params.Input[index]).SetPersistentData(values);
+
+    public void Wire(GH_Component from, int output, GH_Component to, int input) =>
+        ((GH_Param)to.Params.Input[input]).AddSource(from.Params.Output[output]);
+
+    public static List<T> Out<T>(GH_Component component, int index) =>
+        component.Params.Output[index].VolatileData.Cast<T>().ToList();
+
+    public static readonly Point3d[] ArchPoints = [new(0, 0, 0), new(1, 0, 1), new(2, 0, 1.5), new(3, 0, 1), new(4, 0, 0)];
+
+    /// <summary>The example's arch: four bars at force -1, three loads of 1 down, two pinned supports.</summary>
+    public FormAndForce_GH.ModelConst Arch()
+    {
+        var bar = Place(new FormAndForce_GH.Bar());
+        Input(bar, 0, Enumerable.Range(0, 4).Select(i => (object)new Line(ArchPoints[i], ArchPoints[i + 1])).ToArray());
+        Input(bar, 3, -1.0);
+        var load = Place(new FormAndForce_GH.Load());
+        Input(load, 0, ArchPoints[1], ArchPoints[2], ArchPoints[3]);
+        Input(load, 1, new Vector3d(0, 0, -1));
+        var support = Place(new FormAndForce_GH.Support());
+        Input(support, 0, ArchPoints[0], ArchPoints[4]);
+        var model = Place(new FormAndForce_GH.ModelConst(), 200, 0);
+        Wire(bar, 0, model, 0);
+        Wire(load, 0, model, 1);
+        Wire(support, 0, model, 2);
+        return model;
+    }
+
+    /// <summary>First panel row of an embedded panel: 4 + 24 header + 3 + 7 below the component.</summary>
+    public static PointF PanelRow(GH_Component component, float offset)
+    {
+        var attributes = (GH_ComponentAttributes)component.Attributes;
+        attributes.PerformLayout();
+        return new PointF(attributes.ContentBox.Left + 30, attributes.ContentBox.Bottom + 38 + offset);
+    }
+}
