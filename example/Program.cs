@@ -60,6 +60,16 @@ restored.Read(chunk);
 Console.WriteLine($"Write/Read: {chunk.ItemCount} items; LoadScale {restored.Display.LoadScale:0.00}, " +
     $"LoadArrowPlacement {restored.Display.LoadArrowPlacement}, Tolerance {restored.Tolerance}");
 
+// Deconstruct Model and Display Model read the model's current state.
+var deconstruct = Place(new Res_Model(), 480, 20);
+Wire(model, 0, deconstruct, 0);
+var displayModel = Place(new DisplayModel(), 480, 420);
+Wire(model, 0, displayModel, 0);
+displayModel.Display.ShowVertexIds = false;
+doc.NewSolution(false);
+Print(deconstruct);
+Print(displayModel);
+
 Save();
 
 T Place<T>(T component, float x, float y) where T : GH_Component

@@ -52,7 +52,8 @@ namespace Grasshopper.Kernel.Attributes
             var inputs = Owner.Params.Input;
             var outputs = Owner.Params.Output;
             float inWidth = ColumnWidth(inputs), outWidth = ColumnWidth(outputs);
-            float height = Math.Max(1, Math.Max(inputs.Count, outputs.Count)) * RowHeight;
+            float height = Math.Max(Math.Max(1, Math.Max(inputs.Count, outputs.Count)) * RowHeight,
+                TextRenderer.MeasureText(Owner.NickName, GH_FontServer.StandardAdjusted).Width + 8.0f);
             Bounds = ContentBox = new RectangleF(Pivot.X, Pivot.Y, inWidth + BodyWidth + outWidth, height);
             PlaceColumn(inputs, Pivot.X, inWidth, height);
             PlaceColumn(outputs, Pivot.X + inWidth + BodyWidth, outWidth, height);
