@@ -13,7 +13,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 
 var doc = new GH_Document();
-var canvas = new GH_Canvas(doc, 1400, 900);
+var canvas = new GH_Canvas(doc, 1600, 1400);
 
 // A three-node arch between two pinned supports, every node loaded downward.
 var points = new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 1), new Point3d(2, 0, 1.5), new Point3d(3, 0, 1), new Point3d(4, 0, 0) };
@@ -28,7 +28,7 @@ Input(load, 2, "L");
 var support = Place(new Support(), 20, 260);
 Input(support, 0, points[0], points[4]);
 Input(support, 1, "S");
-var model = Place(new ModelConst(), 220, 60);
+var model = Place(new ModelConst(), 160, 20);
 Wire(bar, 0, model, 0);
 Wire(load, 0, model, 1);
 Wire(support, 0, model, 2);
@@ -61,14 +61,33 @@ Console.WriteLine($"Write/Read: {chunk.ItemCount} items; LoadScale {restored.Dis
     $"LoadArrowPlacement {restored.Display.LoadArrowPlacement}, Tolerance {restored.Tolerance}");
 
 // Deconstruct Model and Display Model read the model's current state.
-var deconstruct = Place(new Res_Model(), 480, 20);
+var deconstruct = Place(new Res_Model(), 420, 20);
 Wire(model, 0, deconstruct, 0);
-var displayModel = Place(new DisplayModel(), 480, 420);
+var displayModel = Place(new DisplayModel(), 1300, 20);
 Wire(model, 0, displayModel, 0);
 displayModel.Display.ShowVertexIds = false;
 doc.NewSolution(false);
 Print(deconstruct);
 Print(displayModel);
+
+// Solver_DALBENEX_ifdt with a vertex-on-plane constraint and a load-path loss handed in as a
+// script would, feeding a Solver whose Preheat and Run buttons are clicked.
+var onPlane = Place(new Constraint_ifdt_vertex_plane(), 20, 400);
+Input(onPlane, 0, 0, 1, 2);
+Input(onPlane, 1, new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis));
+var ifdt = Place(new SOption_ifdt(), 400, 360);
+Input(ifdt, 0, new NorraVan.LoadPathLoss(0.0001));
+Wire(onPlane, 0, ifdt, 1);
+var ifdtSolve = Place(new Solve(), 720, 20);
+Wire(model, 0, ifdtSolve, 0);
+Wire(ifdt, 0, ifdtSolve, 1);
+Wire(ifdt, 0, ifdtSolve, 2);
+var ifdtResult = Place(new Res_Model(), 1020, 20);
+Wire(ifdtSolve, 0, ifdtResult, 0);
+doc.NewSolution(false);
+Print(onPlane);
+Print(ifdt);
+RunSolver(ifdtSolve, ifdtResult);
 
 Save();
 
@@ -136,6 +155,25 @@ void DragSlider(GH_Component component, int rowsAbove, int togglesAbove, int sli
     canvas.MouseDown(new PointF(left, y));
     canvas.MouseMove(new PointF(left + (right - left) * 0.5f, y));
     canvas.MouseUp(new PointF(left + (right - left) * (float)fraction, y));
+}
+
+// A Solver's buttons sit in a row 4 below its component box: Reset, Preheat, Run, Pause.
+void ClickSolverButton(GH_Component solver, int button)
+{
+    var box = Content(solver);
+    float width = (Math.Max(box.Width, 260) - 20) / 4;
+    canvas.Click(new PointF(box.Left + 4 + button * (width + 4) + width / 2, box.Bottom + 16));
+}
+
+void RunSolver(GH_Component solver, GH_Component result)
+{
+    int solutions = doc.SolutionCount;
+    ClickSolverButton(solver, 1);
+    Console.WriteLine($"Clicked Preheat: {Text(solver.Params.Output[1].VolatileData[0]).Split('\n')[0]}");
+    ClickSolverButton(solver, 2);
+    Console.WriteLine($"Clicked Run: {doc.SolutionCount - solutions} solutions ran");
+    Print(solver);
+    Print(result);
 }
 
 void Save()

@@ -9,8 +9,6 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
-using Grasshopper.Kernel.Types;
-using Grasshopper.Kernel.Parameters;
 using Persistence = FAF_display.PersistentPanelSettings;
 using System.Windows.Forms;
 using System.Linq;

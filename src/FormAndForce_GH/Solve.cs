@@ -360,7 +360,7 @@ namespace FormAndForce_GH
                     // A new candidate at an existing index is first offered to the solver already
                     // there, so option-only edits keep the Cell binding and topology cache.
                     var updateResult = previousSolvers[i].TryUpdateOptionsFrom(candidate);
-                    if (updateResult != SolverOptionUpdateResult.NotUpdated)
+                    if (updateResult != SolverOptionUpdateResult.Incompatible)
                     {
                         previousSolver = previousSolvers[i];
                         incoming[i] = previousSolver;
@@ -517,7 +517,7 @@ namespace FormAndForce_GH
         {
             // No denominator is passed here, so this state sets the baseline sum that
             // RefreshIterState later divides by.
-            SolverIterState state = SolverLifecycle.CalculateIterState(cell.CellProblem, _iteration, initialResidualDenominator: null);
+            SolverIterState state = SolverLifecycle.CalculateIterState(cell.CellProblem, _iteration, initialResidual: null);
             _initialResidualSum = state.SumResidual;
             cell.UpdateIterState(state);
             _residualLog.Clear();

@@ -333,6 +333,9 @@ namespace Grasshopper.Kernel
         public List<GH_Component> Objects { get; } = new();
         public int SolutionCount { get; private set; }
 
+        /// <summary>Raised after each solution, where the host may take user input.</summary>
+        public event EventHandler? SolutionEnd;
+
         public void AddObject(GH_Component component, PointF pivot)
         {
             Objects.Add(component);
@@ -377,6 +380,7 @@ namespace Grasshopper.Kernel
                     SolutionCount++;
                     foreach (var component in WireOrder().Where(c => c.Expired))
                         component.ComputeData();
+                    SolutionEnd?.Invoke(this, EventArgs.Empty);
                     var callbacks = _scheduled.ToList();
                     _scheduled.Clear();
                     foreach (var callback in callbacks) callback(this);

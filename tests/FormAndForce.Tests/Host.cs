@@ -56,4 +56,14 @@ internal sealed class Host
         attributes.PerformLayout();
         return new PointF(attributes.ContentBox.Left + 30, attributes.ContentBox.Bottom + 38 + offset);
     }
+
+    /// <summary>Solver buttons sit in a row 4 below the component box: Reset, Preheat, Run, Pause.</summary>
+    public void ClickSolver(GH_Component solver, int button)
+    {
+        var attributes = (GH_ComponentAttributes)solver.Attributes;
+        attributes.PerformLayout();
+        var box = attributes.ContentBox;
+        float width = (Math.Max(box.Width, 260) - 20) / 4;
+        Canvas.Click(new PointF(box.Left + 4 + button * (width + 4) + width / 2, box.Bottom + 16));
+    }
 }
