@@ -89,6 +89,28 @@ Print(onPlane);
 Print(ifdt);
 RunSolver(ifdtSolve, ifdtResult);
 
+// Solver_ADN with an ADN point penalty keeping the free nodes in their plane. Its panel is set
+// with the mouse: force change allowed, dynamic gamma (the slider's far left) and a tolerance.
+var adnPoint = Place(new Constraint_adn_point(), 20, 520);
+Input(adnPoint, 3, 0, 1, 2);
+Input(adnPoint, 4, new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis));
+var adn = Place(new SOption_adn(), 400, 680);
+Wire(adnPoint, 0, adn, 0);
+doc.NewSolution(false);
+canvas.Click(PanelToggle(adn, 0, 0));
+DragSlider(adn, 0, 2, 3, 0.0);
+DragSlider(adn, 0, 2, 4, 0.1);
+Console.WriteLine($"Solver_ADN panel: AllowForceChange {adn.Settings.AllowForceChange}, Gamma {adn.Settings.Gamma}, Tolerance {adn.Settings.Tolerance:0.###E+0}");
+Print(adnPoint);
+Print(adn);
+var adnSolve = Place(new Solve(), 720, 400);
+Wire(model, 0, adnSolve, 0);
+Wire(adn, 0, adnSolve, 2);
+var adnResult = Place(new Res_Model(), 1020, 400);
+Wire(adnSolve, 0, adnResult, 0);
+doc.NewSolution(false);
+RunSolver(adnSolve, adnResult);
+
 Save();
 
 T Place<T>(T component, float x, float y) where T : GH_Component

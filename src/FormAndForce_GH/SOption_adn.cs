@@ -85,7 +85,7 @@ public sealed class SOption_adn : GH_Component
 
         // A new solver instance is made on every solve. Downstream reference comparisons therefore
         // see it as a different solver after each recompute.
-        var adn = new BJF_NewtonSolver(options, adjust: null);
+        var adn = new BJF_NewtonSolver(options, process: null);
         DA.SetData(0, adn);
     }
 

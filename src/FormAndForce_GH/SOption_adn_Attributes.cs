@@ -121,24 +121,24 @@ public sealed class AdNewtonSolverOptionAttributes : EmbeddedPanelAttributes<AdN
 
     private static IEnumerable<PanelSlider<AdNewtonSolverSettings>> CreateSliders() =>
     [
-        PanelControlFactory.CreateIntegerSlider(
+        PanelControlFactory.CreateIntegerSlider<AdNewtonSolverSettings>(
             "iterations", nameof(AdNewtonSolverSettings.Iterations), 0, 100, 0,
             state => state.Iterations,
             (state, value) => state.Iterations = value),
-        PanelControlFactory.CreateIntegerSlider(
+        PanelControlFactory.CreateIntegerSlider<AdNewtonSolverSettings>(
             "step_size", nameof(AdNewtonSolverSettings.StepSize), 1, 50, 1,
             state => state.StepSize,
             (state, value) => state.StepSize = value),
-        PanelControlFactory.CreateNonNegativeSlider(
+        PanelControlFactory.CreateNonNegativeSlider<AdNewtonSolverSettings>(
             "activate_tolerance", "Activate_Tol", 0.0, 2.0, "0.###",
             0.0,
             state => state.ActivateTol,
             (state, value) => state.ActivateTol = value),
-        PanelControlFactory.CreateSlider(
+        PanelControlFactory.CreateSlider<AdNewtonSolverSettings>(
             "gamma", "Gamma (<0: dynamic)", -1.0, 200.0, "0.###e+0",
             state => state.Gamma,
             (state, value) => state.Gamma = value),
-        PanelControlFactory.CreateNonNegativeSlider(
+        PanelControlFactory.CreateNonNegativeSlider<AdNewtonSolverSettings>(
             "tolerance", nameof(AdNewtonSolverSettings.Tolerance), 0.0, 1.0e-3, "0.###e+0",
             0.0,
             state => state.Tolerance,
