@@ -13,7 +13,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 
 var doc = new GH_Document();
-var canvas = new GH_Canvas(doc, 1600, 1400);
+var canvas = new GH_Canvas(doc, 1650, 1450);
 
 // A three-node arch between two pinned supports, every node loaded downward.
 var points = new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 1), new Point3d(2, 0, 1.5), new Point3d(3, 0, 1), new Point3d(4, 0, 0) };
@@ -39,7 +39,7 @@ foreach (var component in new GH_Component[] { bar, load, support, model }) Prin
 var settings = ((ModelConst)model).Display;
 canvas.Click(PanelToggle(model, 0, 1));
 Console.WriteLine($"Clicked 'Edge IDs': ShowEdgeIds = {settings.ShowEdgeIds}");
-DragSlider(model, 0, 5, 2, 0.8);
+DragSlider(model, 5 * 23 + 2 * 43, 0.8);
 Console.WriteLine($"Dragged 'Load scale' to 80 %: LoadScale = {settings.LoadScale:0.00}");
 canvas.Click(PanelToggle(model, 0, 1));
 Console.WriteLine($"Clicked 'Edge IDs' again: ShowEdgeIds = {settings.ShowEdgeIds}");
@@ -98,8 +98,8 @@ var adn = Place(new SOption_adn(), 400, 680);
 Wire(adnPoint, 0, adn, 0);
 doc.NewSolution(false);
 canvas.Click(PanelToggle(adn, 0, 0));
-DragSlider(adn, 0, 2, 3, 0.0);
-DragSlider(adn, 0, 2, 4, 0.1);
+DragSlider(adn, 2 * 23 + 3 * 43, 0.0);
+DragSlider(adn, 2 * 23 + 4 * 43, 0.1);
 Console.WriteLine($"Solver_ADN panel: AllowForceChange {adn.Settings.AllowForceChange}, Gamma {adn.Settings.Gamma}, Tolerance {adn.Settings.Tolerance:0.###E+0}");
 Print(adnPoint);
 Print(adn);
@@ -110,6 +110,31 @@ var adnResult = Place(new Res_Model(), 1020, 400);
 Wire(adnSolve, 0, adnResult, 0);
 doc.NewSolution(false);
 RunSolver(adnSolve, adnResult);
+
+// Solver_DALBENEX_geo: its Iterating section is opened and Tol_EndSolve dragged to 1 % of its
+// range, its Config section opened and Ratio_Transform dragged to the top. It runs first with no
+// extra goal, then with the program's own Angle2 goal handed in as a goal component would.
+var geo = Place(new SOption_geo(), 1300, 480);
+doc.NewSolution(false);
+canvas.Click(GeoSectionHeader(3, 0));
+DragSlider(geo, 30 + 2 * 23 + 4 * 25 + 43, 0.01);
+canvas.Click(GeoSectionHeader(4, 3));
+DragSlider(geo, 30 + 2 * 23 + 5 * 25 + 3 * 43, 1.0);
+Console.WriteLine($"Solver_DALBENEX_geo panel: StopTolMain {geo.Settings.StopTolMain:0.###E+0}, Ratio {geo.Settings.Ratio}");
+var geoSolve = Place(new Solve(), 720, 780);
+Wire(model, 0, geoSolve, 0);
+Wire(geo, 0, geoSolve, 1);
+Wire(geo, 0, geoSolve, 2);
+var geoResult = Place(new Res_Model(), 1020, 780);
+Wire(geoSolve, 0, geoResult, 0);
+doc.NewSolution(false);
+Print(geo);
+RunSolver(geoSolve, geoResult);
+Input(geo, 0, new DALBENEX_Geo.Physical.Angle2(new Line(points[1], points[2]), new Line(points[2], points[3]), 0.5, 0.1));
+geo.ExpireSolution(true);
+Console.WriteLine("Handed Angle2 (rest angle 0.5, strength 0.1) to the geo solver; Reset, then:");
+ClickSolverButton(geoSolve, 0);
+RunSolver(geoSolve, geoResult);
 
 Save();
 
@@ -168,16 +193,19 @@ float PanelTop(GH_Component component) => Content(component).Bottom + 4 + 24 + 3
 PointF PanelToggle(GH_Component component, int tabs, int toggle) =>
     new(Content(component).Left + 30, PanelTop(component) + tabs * 30 + toggle * 23 + 11);
 
-void DragSlider(GH_Component component, int rowsAbove, int togglesAbove, int slider, double fraction)
+void DragSlider(GH_Component component, float rowTop, double fraction)
 {
     var box = Content(component);
-    float width = Math.Max(box.Width, 220);
-    float y = PanelTop(component) + rowsAbove * 30 + togglesAbove * 23 + slider * 43 + 43 - 14 + 1;
-    float left = box.Left + 14, right = box.Left + width - 14;
+    float y = PanelTop(component) + rowTop + 43 - 14 + 1;
+    float left = box.Left + 14, right = box.Left + component.Attributes.Bounds.Width - 14;
     canvas.MouseDown(new PointF(left, y));
     canvas.MouseMove(new PointF(left + (right - left) * 0.5f, y));
     canvas.MouseUp(new PointF(left + (right - left) * (float)fraction, y));
 }
+
+// The geo panel's section headers (25 high) follow its tab row, two toggles and open sliders.
+PointF GeoSectionHeader(int headersAbove, int slidersAbove) =>
+    new(Content(geo).Left + 30, PanelTop(geo) + 30 + 2 * 23 + headersAbove * 25 + slidersAbove * 43 + 12);
 
 // A Solver's buttons sit in a row 4 below its component box: Reset, Preheat, Run, Pause.
 void ClickSolverButton(GH_Component solver, int button)

@@ -2,7 +2,6 @@
 // only the goal, particle and system members FormAndForce calls.
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Rhino.Geometry;
 
 namespace KangarooSolver
@@ -65,15 +64,15 @@ namespace KangarooSolver
         }
 
         /// <summary>
-        /// Each iteration calls every goal's Calculate, then moves each particle by the weighted
-        /// mean of the moves the goals put on it.
+        /// Each iteration calls every goal's Calculate in goal order, then moves each particle by
+        /// the weighted mean of the moves the goals put on it. Goals run one after another even
+        /// when parallel is asked, since a goal may set positions that the next one reads.
         /// </summary>
         public void Step(List<IGoal> goals, bool parallel, int iterations)
         {
             for (int it = 0; it < iterations; it++)
             {
-                if (parallel) Parallel.ForEach(goals, g => g.Calculate(_particles));
-                else goals.ForEach(g => g.Calculate(_particles));
+                goals.ForEach(g => g.Calculate(_particles));
 
                 var sum = new Vector3d[_particles.Count];
                 var weight = new double[_particles.Count];
