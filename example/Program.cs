@@ -13,7 +13,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 
 var doc = new GH_Document();
-var canvas = new GH_Canvas(doc, 1650, 1450);
+var canvas = new GH_Canvas(doc, 1650, 1900);
 
 // A three-node arch between two pinned supports, every node loaded downward.
 var points = new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 1), new Point3d(2, 0, 1.5), new Point3d(3, 0, 1), new Point3d(4, 0, 0) };
@@ -135,6 +135,33 @@ geo.ExpireSolution(true);
 Console.WriteLine("Handed Angle2 (rest angle 0.5, strength 0.1) to the geo solver; Reset, then:");
 ClickSolverButton(geoSolve, 0);
 RunSolver(geoSolve, geoResult);
+
+// Consensus ADMM over two ADMM Cells of the arch, each with its own AD Newton solver set up on
+// its panel like the one above.
+var adnLeft = Place(new SOption_adn(), 20, 1480);
+var adnRight = Place(new SOption_adn(), 260, 1480);
+var cellLeft = Place(new ConsensusCell(), 500, 1480);
+var cellRight = Place(new ConsensusCell(), 500, 1600);
+Wire(model, 0, cellLeft, 0);
+Input(cellLeft, 1, 0, 3);
+Wire(adnLeft, 0, cellLeft, 2);
+Wire(model, 0, cellRight, 0);
+Input(cellRight, 1, 1, 2, 4);
+Wire(adnRight, 0, cellRight, 2);
+var consensus = Place(new ConsensusSolve(), 720, 1480);
+Wire(cellLeft, 0, consensus, 0);
+Wire(cellRight, 0, consensus, 0);
+var consensusResult = Place(new Res_Model(), 1020, 1480);
+Wire(consensus, 0, consensusResult, 0);
+doc.NewSolution(false);
+foreach (var cellSolver in new[] { adnLeft, adnRight })
+{
+    canvas.Click(PanelToggle(cellSolver, 0, 0));
+    DragSlider(cellSolver, 2 * 23 + 3 * 43, 0.0);
+}
+Print(cellLeft);
+Print(cellRight);
+RunSolver(consensus, consensusResult);
 
 Save();
 
