@@ -94,7 +94,7 @@ RunSolver(ifdtSolve, ifdtResult);
 var adnPoint = Place(new Constraint_adn_point(), 20, 520);
 Input(adnPoint, 3, 0, 1, 2);
 Input(adnPoint, 4, new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis));
-var adn = Place(new SOption_adn(), 400, 680);
+var adn = Place(new SOption_adn(), 400, 800);
 Wire(adnPoint, 0, adn, 0);
 doc.NewSolution(false);
 canvas.Click(PanelToggle(adn, 0, 0));
@@ -114,7 +114,7 @@ RunSolver(adnSolve, adnResult);
 // Solver_DALBENEX_geo: its Iterating section is opened and Tol_EndSolve dragged to 1 % of its
 // range, its Config section opened and Ratio_Transform dragged to the top. It runs first with no
 // extra goal, then with the program's own Angle2 goal handed in as a goal component would.
-var geo = Place(new SOption_geo(), 1300, 480);
+var geo = Place(new SOption_geo(), 1300, 540);
 doc.NewSolution(false);
 canvas.Click(GeoSectionHeader(3, 0));
 DragSlider(geo, 30 + 2 * 23 + 4 * 25 + 43, 0.01);
@@ -162,6 +162,20 @@ foreach (var cellSolver in new[] { adnLeft, adnRight })
 Print(cellLeft);
 Print(cellRight);
 RunSolver(consensus, consensusResult);
+
+// The line chart draws the IFDT Solver's Residual Log in the viewport. Clicking its "Log scale"
+// toggle changes what is drawn.
+var chart = Place(new Res_LineChart(), 1300, 1400);
+Wire(ifdtSolve, 2, chart, 0);
+Input(chart, 1, "IFDT");
+Input(chart, 5, "Residual Log");
+Input(chart, 7, "Residual");
+doc.NewSolution(false);
+var linear = Viewport();
+canvas.Click(PanelToggle(chart, 0, 2));
+var logarithmic = Viewport();
+Console.WriteLine($"Line Chart: {chart.Params.Input[0].Sources[0].VolatileData.Count} values; clicked 'Log scale' = {chart.Settings.UseLogScale}, " +
+    $"pixels changed in the viewport: {Enumerable.Range(0, linear.Width * linear.Height).Count(i => linear.GetPixel(i % linear.Width, i / linear.Width) != logarithmic.GetPixel(i % linear.Width, i / linear.Width))}");
 
 Save();
 
@@ -253,16 +267,20 @@ void RunSolver(GH_Component solver, GH_Component result)
     Print(result);
 }
 
+Bitmap Viewport()
+{
+    var viewport = new Bitmap(900, 650);
+    using var graphics = Graphics.FromImage(viewport);
+    graphics.Clear(Color.White);
+    doc.DrawViewport(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 900, 650), Vector3d.XAxis, Vector3d.ZAxis)));
+    return viewport;
+}
+
 void Save()
 {
     canvas.Refresh();
     canvas.Bitmap.Save("canvas.png");
-    using var viewport = new Bitmap(900, 650);
-    using (var graphics = Graphics.FromImage(viewport))
-    {
-        graphics.Clear(Color.White);
-        doc.DrawViewport(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 900, 650), Vector3d.XAxis, Vector3d.ZAxis)));
-    }
+    using var viewport = Viewport();
     viewport.Save("viewport.png");
     Console.WriteLine("Saved canvas.png and viewport.png");
 }

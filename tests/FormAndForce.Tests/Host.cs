@@ -4,6 +4,9 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
 using Rhino.Geometry;
 
+// Text drawing through libgdiplus (fontconfig, cairo) is not thread-safe under Mono.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FormAndForce.Tests;
 
 /// <summary>Places real components in the stand-in document the way the example does.</summary>
