@@ -78,13 +78,7 @@ Input(onPlane, 1, new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis));
 var ifdt = Place(new SOption_ifdt(), 400, 360);
 Input(ifdt, 0, new NorraVan.LoadPathLoss(0.0001));
 Wire(onPlane, 0, ifdt, 1);
-var ifdtSolve = Place(new Solve(), 720, 20);
-Wire(model, 0, ifdtSolve, 0);
-Wire(ifdt, 0, ifdtSolve, 1);
-Wire(ifdt, 0, ifdtSolve, 2);
-var ifdtResult = Place(new Res_Model(), 1020, 20);
-Wire(ifdtSolve, 0, ifdtResult, 0);
-doc.NewSolution(false);
+var (ifdtSolve, ifdtResult) = AddSolver(ifdt, 20, initial: true);
 Print(onPlane);
 Print(ifdt);
 RunSolver(ifdtSolve, ifdtResult);
@@ -103,12 +97,7 @@ DragSlider(adn, 2 * 23 + 4 * 43, 0.1);
 Console.WriteLine($"Solver_ADN panel: AllowForceChange {adn.Settings.AllowForceChange}, Gamma {adn.Settings.Gamma}, Tolerance {adn.Settings.Tolerance:0.###E+0}");
 Print(adnPoint);
 Print(adn);
-var adnSolve = Place(new Solve(), 720, 400);
-Wire(model, 0, adnSolve, 0);
-Wire(adn, 0, adnSolve, 2);
-var adnResult = Place(new Res_Model(), 1020, 400);
-Wire(adnSolve, 0, adnResult, 0);
-doc.NewSolution(false);
+var (adnSolve, adnResult) = AddSolver(adn, 400, initial: false);
 RunSolver(adnSolve, adnResult);
 
 // Solver_DALBENEX_geo: its Iterating section is opened and Tol_EndSolve dragged to 1 % of its
@@ -121,13 +110,7 @@ DragSlider(geo, 30 + 2 * 23 + 4 * 25 + 43, 0.01);
 canvas.Click(GeoSectionHeader(4, 3));
 DragSlider(geo, 30 + 2 * 23 + 5 * 25 + 3 * 43, 1.0);
 Console.WriteLine($"Solver_DALBENEX_geo panel: StopTolMain {geo.Settings.StopTolMain:0.###E+0}, Ratio {geo.Settings.Ratio}");
-var geoSolve = Place(new Solve(), 720, 780);
-Wire(model, 0, geoSolve, 0);
-Wire(geo, 0, geoSolve, 1);
-Wire(geo, 0, geoSolve, 2);
-var geoResult = Place(new Res_Model(), 1020, 780);
-Wire(geoSolve, 0, geoResult, 0);
-doc.NewSolution(false);
+var (geoSolve, geoResult) = AddSolver(geo, 780, initial: true);
 Print(geo);
 RunSolver(geoSolve, geoResult);
 Input(geo, 0, new DALBENEX_Geo.Physical.Angle2(new Line(points[1], points[2]), new Line(points[2], points[3]), 0.5, 0.1));
@@ -247,6 +230,20 @@ void DragSlider(GH_Component component, float rowTop, double fraction)
 // The geo panel's section headers (25 high) follow its tab row, two toggles and open sliders.
 PointF GeoSectionHeader(int headersAbove, int slidersAbove) =>
     new(Content(geo).Left + 30, PanelTop(geo) + 30 + 2 * 23 + headersAbove * 25 + slidersAbove * 43 + 12);
+
+// A Solver on the model fed by an option component as Iterative (and Initial when asked), with a
+// Deconstruct Model on its output.
+(Solve, Res_Model) AddSolver(GH_Component option, float y, bool initial)
+{
+    var solver = Place(new Solve(), 720, y);
+    Wire(model, 0, solver, 0);
+    if (initial) Wire(option, 0, solver, 1);
+    Wire(option, 0, solver, 2);
+    var result = Place(new Res_Model(), 1020, y);
+    Wire(solver, 0, result, 0);
+    doc.NewSolution(false);
+    return (solver, result);
+}
 
 // A Solver's buttons sit in a row 4 below its component box: Reset, Preheat, Run, Pause.
 void ClickSolverButton(GH_Component solver, int button)

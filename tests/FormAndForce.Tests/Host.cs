@@ -69,4 +69,14 @@ internal sealed class Host
         float width = (Math.Max(box.Width, 260) - 20) / 4;
         Canvas.Click(new PointF(box.Left + 4 + button * (width + 4) + width / 2, box.Bottom + 16));
     }
+
+    /// <summary>A front view of the given size with what draw puts on it.</summary>
+    public static Bitmap Viewport(int width, int height, Action<Rhino.Display.DisplayPipeline> draw)
+    {
+        var bitmap = new Bitmap(width, height);
+        using var graphics = Graphics.FromImage(bitmap);
+        graphics.Clear(Color.White);
+        draw(new Rhino.Display.DisplayPipeline(graphics, new Rhino.Display.RhinoViewport(new Rectangle(0, 0, width, height), Vector3d.XAxis, Vector3d.ZAxis)));
+        return bitmap;
+    }
 }

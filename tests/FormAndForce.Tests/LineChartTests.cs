@@ -1,8 +1,6 @@
 using System.Drawing;
 using FormAndForce_GH;
 using GH_IO.Serialization;
-using Rhino.Display;
-using Rhino.Geometry;
 using Xunit;
 
 namespace FormAndForce.Tests;
@@ -16,14 +14,7 @@ public class LineChartTests
         var chart = host.Place(new Res_LineChart());
         host.Input(chart, 0, 8.0, 4.0, 2.0, 1.0);
         host.Doc.NewSolution(false);
-        Bitmap Draw()
-        {
-            var bitmap = new Bitmap(400, 300);
-            using var graphics = Graphics.FromImage(bitmap);
-            graphics.Clear(Color.White);
-            host.Doc.DrawViewport(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 400, 300), Vector3d.XAxis, Vector3d.ZAxis)));
-            return bitmap;
-        }
+        Bitmap Draw() => Host.Viewport(400, 300, host.Doc.DrawViewport);
         int Red(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Count(i => b.GetPixel(i % b.Width, i / b.Width).R > 150 && b.GetPixel(i % b.Width, i / b.Width).G < 100);
 
         using var before = Draw();

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using FAF_kernel;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
-using Rhino.Display;
 using Rhino.Geometry;
 using Xunit;
 
@@ -82,12 +81,7 @@ public class ModelComponentTests
         var names = menu.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToList();
         Assert.Equal(["Display parameters", "Model parameters"], names);
 
-        using var bitmap = new Bitmap(300, 200);
-        using (var graphics = Graphics.FromImage(bitmap))
-        {
-            graphics.Clear(Color.White);
-            host.Doc.DrawViewport(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 300, 200), Vector3d.XAxis, Vector3d.ZAxis)));
-        }
+        using var bitmap = Host.Viewport(300, 200, host.Doc.DrawViewport);
         Assert.Contains(Enumerable.Range(0, 300), x => bitmap.GetPixel(x, 100).ToArgb() != Color.White.ToArgb());
         Assert.True(model.ClippingBox.Max.Z > 1.5);
     }

@@ -72,12 +72,7 @@ public class ResultComponentTests
         Host.Out<Model>(model, 0).Single().Frame!.V_all[1] = new Point3d(2, 0, 3);
         Assert.True(display.ClippingBox.Max.Z >= 3);
 
-        using var bitmap = new Bitmap(200, 200);
-        using (var graphics = Graphics.FromImage(bitmap))
-        {
-            graphics.Clear(Color.White);
-            display.DrawViewportWires(new GH_PreviewArgsForTest(new DisplayPipeline(graphics, new RhinoViewport(new Rectangle(0, 0, 200, 200), Vector3d.XAxis, Vector3d.ZAxis))));
-        }
+        using var bitmap = Host.Viewport(200, 200, pipeline => display.DrawViewportWires(new PreviewArgs(pipeline)));
         Assert.Contains(Enumerable.Range(0, 200), x => bitmap.GetPixel(x, 100).ToArgb() != Color.White.ToArgb());
 
         host.Canvas.Click(Host.PanelRow(display, 4 * 23 + 11));
@@ -89,7 +84,7 @@ public class ResultComponentTests
         Assert.False(restored.Display.ShowResidualForces);
     }
 
-    private sealed class GH_PreviewArgsForTest(DisplayPipeline display) : IGH_PreviewArgs
+    private sealed class PreviewArgs(DisplayPipeline display) : IGH_PreviewArgs
     {
         public DisplayPipeline Display => display;
         public RhinoViewport Viewport => display.Viewport;

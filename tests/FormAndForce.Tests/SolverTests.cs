@@ -26,19 +26,8 @@ public class SolverTests
     }
 
     /// <summary>Sum of the free nodes' out-of-balance force lengths.</summary>
-    internal static double Residual(BarJointFrame frame)
-    {
-        var sum = new Vector3d[frame.V_all.Count];
-        foreach (var edge in frame.Edges.Values)
-        {
-            var axis = frame.V_all[edge.B] - frame.V_all[edge.A];
-            axis.Unitize();
-            sum[edge.A] += axis * frame.EdgeFs[edge.Id];
-            sum[edge.B] -= axis * frame.EdgeFs[edge.Id];
-        }
-        return Enumerable.Range(0, frame.V_free.Count)
-            .Sum(i => (sum[i] + frame.LoadVecs[i].Aggregate(Vector3d.Zero, (a, b) => a + b)).Length);
-    }
+    internal static double Residual(BarJointFrame frame) =>
+        FAF_kernel.FrameMechanics.CalculateNodeResultants(frame).Take(frame.V_free.Count).Sum(r => r.Length);
 
     public static TheoryData<string> Solvers => new() { "ifdt", "newton", "geo" };
 
