@@ -85,10 +85,7 @@ public class AdnComponentTests
         option.Settings.AllowForceChange = true;
         option.Settings.Gamma = -1;
         option.Settings.Tolerance = 1e-6;
-        var solve = host.Place(new Solve(), 400, 0);
-        host.Wire(model, 0, solve, 0);
-        host.Wire(option, 0, solve, 2);
-        host.Doc.NewSolution(false);
+        var solve = host.Solver(model, option, initial: false);
         host.ClickSolver(solve, 1);
         host.ClickSolver(solve, 2);
         Assert.StartsWith("State: Completed", (string)solve.Params.Output[1].VolatileData[0]);

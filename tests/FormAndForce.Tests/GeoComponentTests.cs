@@ -55,11 +55,7 @@ public class GeoComponentTests
         option.Settings.Ratio = 0.1;
         option.Settings.StopTolMain = 1e-5;
         if (goal != null) host.Input(option, 0, goal);
-        var solve = host.Place(new Solve(), 400, 0);
-        host.Wire(model, 0, solve, 0);
-        host.Wire(option, 0, solve, 1);
-        host.Wire(option, 0, solve, 2);
-        host.Doc.NewSolution(false);
+        var solve = host.Solver(model, option, initial: true);
         host.ClickSolver(solve, 1);
         host.ClickSolver(solve, 2);
         Assert.StartsWith("State: Completed", (string)solve.Params.Output[1].VolatileData[0]);

@@ -60,6 +60,17 @@ internal sealed class Host
         return new PointF(attributes.ContentBox.Left + 30, attributes.ContentBox.Bottom + 38 + offset);
     }
 
+    /// <summary>A Solver on the model fed by the option as Iterative, and as Initial when asked.</summary>
+    public FormAndForce_GH.Solve Solver(GH_Component model, GH_Component option, bool initial)
+    {
+        var solve = Place(new FormAndForce_GH.Solve(), 400, 0);
+        Wire(model, 0, solve, 0);
+        if (initial) Wire(option, 0, solve, 1);
+        Wire(option, 0, solve, 2);
+        Doc.NewSolution(false);
+        return solve;
+    }
+
     /// <summary>Solver buttons sit in a row 4 below the component box: Reset, Preheat, Run, Pause.</summary>
     public void ClickSolver(GH_Component solver, int button)
     {

@@ -108,11 +108,7 @@ public class SolverComponentTests
         var host = new Host();
         var model = host.Arch();
         var option = host.Place(new SOption_ifdt());
-        var solve = host.Place(new Solve(), 400, 0);
-        host.Wire(model, 0, solve, 0);
-        host.Wire(option, 0, solve, 1);
-        host.Wire(option, 0, solve, 2);
-        host.Doc.NewSolution(false);
+        var solve = host.Solver(model, option, initial: true);
         string Status() => (string)solve.Params.Output[1].VolatileData[0];
 
         host.ClickSolver(solve, 1);
