@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using FormAndForce_GH;
 using GH_IO.Serialization;
+using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
@@ -84,7 +85,8 @@ Print(ifdt);
 RunSolver(ifdtSolve, ifdtResult);
 
 // Solver_ADN with an ADN point penalty keeping the free nodes in their plane. Its panel is set
-// with the mouse: force change allowed, dynamic gamma (the slider's far left) and a tolerance.
+// with the mouse: force change allowed, dynamic gamma (the slider's far left), a tolerance, and
+// an exact Iterations value typed into the dialog that double-clicking its knob opens.
 var adnPoint = Place(new Constraint_adn_point(), 20, 520);
 Input(adnPoint, 3, 0, 1, 2);
 Input(adnPoint, 4, new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis));
@@ -94,6 +96,9 @@ doc.NewSolution(false);
 canvas.Click(PanelToggle(adn, 0, 0));
 DragSlider(adn, 2 * 23 + 3 * 43, 0.0);
 DragSlider(adn, 2 * 23 + 4 * 43, 0.1);
+TypeIntoExactValueDialog("3");
+canvas.DoubleClick(SliderAt(adn, 2 * 23, 0.01));
+Console.WriteLine($"Double-clicked the 'Iterations' knob, typed 3 and pressed OK: Iterations = {adn.Settings.Iterations}");
 Console.WriteLine($"Solver_ADN panel: AllowForceChange {adn.Settings.AllowForceChange}, Gamma {adn.Settings.Gamma}, Tolerance {adn.Settings.Tolerance:0.###E+0}");
 Print(adnPoint);
 Print(adn);
@@ -102,7 +107,8 @@ RunSolver(adnSolve, adnResult);
 
 // Solver_DALBENEX_geo: its Iterating section is opened and Tol_EndSolve dragged to 1 % of its
 // range, its Config section opened and Ratio_Transform dragged to the top. It runs first with no
-// extra goal, then with the program's own Angle2 goal handed in as a goal component would.
+// extra goal, then with the program's own Angle2 goal handed in as a goal component would, built
+// from lines and then by particle index.
 var geo = Place(new SOption_geo(), 1300, 540);
 doc.NewSolution(false);
 canvas.Click(GeoSectionHeader(3, 0));
@@ -116,6 +122,11 @@ RunSolver(geoSolve, geoResult);
 Input(geo, 0, new DALBENEX_Geo.Physical.Angle2(new Line(points[1], points[2]), new Line(points[2], points[3]), 0.5, 0.1));
 geo.ExpireSolution(true);
 Console.WriteLine("Handed Angle2 (rest angle 0.5, strength 0.1) to the geo solver; Reset, then:");
+ClickSolverButton(geoSolve, 0);
+RunSolver(geoSolve, geoResult);
+Input(geo, 0, new DALBENEX_Geo.Physical.Angle2(0.1, 0.5, 0, 1, 1, 2));
+geo.ExpireSolution(true);
+Console.WriteLine("Handed the same Angle2 built by particle index (0, 1, 1, 2: the free nodes come first); Reset, then:");
 ClickSolverButton(geoSolve, 0);
 RunSolver(geoSolve, geoResult);
 
@@ -217,14 +228,34 @@ float PanelTop(GH_Component component) => Content(component).Bottom + 4 + 24 + 3
 PointF PanelToggle(GH_Component component, int tabs, int toggle) =>
     new(Content(component).Left + 30, PanelTop(component) + tabs * 30 + toggle * 23 + 11);
 
-void DragSlider(GH_Component component, float rowTop, double fraction)
+PointF SliderAt(GH_Component component, float rowTop, double fraction)
 {
     var box = Content(component);
-    float y = PanelTop(component) + rowTop + 43 - 14 + 1;
     float left = box.Left + 14, right = box.Left + component.Attributes.Bounds.Width - 14;
-    canvas.MouseDown(new PointF(left, y));
-    canvas.MouseMove(new PointF(left + (right - left) * 0.5f, y));
-    canvas.MouseUp(new PointF(left + (right - left) * (float)fraction, y));
+    return new(left + (right - left) * (float)fraction, PanelTop(component) + rowTop + 43 - 14 + 1);
+}
+
+void DragSlider(GH_Component component, float rowTop, double fraction)
+{
+    canvas.MouseDown(SliderAt(component, rowTop, 0));
+    canvas.MouseMove(SliderAt(component, rowTop, 0.5));
+    canvas.MouseUp(SliderAt(component, rowTop, fraction));
+}
+
+// Once the exact-value dialog is open, types the value into its Value field and presses OK.
+void TypeIntoExactValueDialog(string value)
+{
+    EventHandler? typing = null;
+    typing = (_, _) =>
+    {
+        var form = Application.OpenForms.OfType<GH_ControlKnobOptionsForm>().FirstOrDefault();
+        if (form == null) return;
+        Application.Idle -= typing;
+        Console.WriteLine($"Exact-value dialog '{form.Text}' shows {string.Join(", ", new[] { "Value", "Minimum", "Maximum" }.Select(f => $"{f} {form.Controls[f].Text}"))}");
+        form.Controls["Value"].Text = value;
+        ((Button)form.AcceptButton).PerformClick();
+    };
+    Application.Idle += typing;
 }
 
 // The geo panel's section headers (25 high) follow its tab row, two toggles and open sliders.

@@ -48,8 +48,11 @@ namespace EigenCore.Core.Dense
         public VectorXD Solve(VectorXD rhs, DenseSolverType type) =>
             new(Checked(Values.RowCount == Values.ColumnCount ? Values.LU().Solve(rhs.Values) : Values.QR().Solve(rhs.Values)));
 
-        /// <summary>Minimum-norm least-squares solution through the singular value decomposition.</summary>
-        public VectorXD LeastSquaresSVD(VectorXD rhs, SVDType type) => new(Checked(Values.Svd(true).Solve(rhs.Values)));
+        /// <summary>
+        /// Minimum-norm least-squares solution through the pseudo-inverse, whose singular value
+        /// decomposition drops singular values below max(rows, columns) · σ_max · ε.
+        /// </summary>
+        public VectorXD LeastSquaresSVD(VectorXD rhs, SVDType type) => new(Checked(Values.PseudoInverse() * rhs.Values));
 
         private static Matrix<double> Checked(Matrix<double> result) =>
             result.Enumerate().All(IsFinite) ? result : throw new InvalidOperationException("The matrix is singular.");

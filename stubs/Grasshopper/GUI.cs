@@ -3,6 +3,7 @@
 // hands mouse events at a canvas point to the attributes under it.
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
@@ -231,16 +232,70 @@ namespace Grasshopper.GUI
         public MouseButtons Button { get; } = button;
     }
 
-    /// <summary>The host's exact-value dialog for a slider.</summary>
+    /// <summary>
+    /// The host's exact-value dialog for a slider: fields for the value and its limits, OK and
+    /// Cancel. OK sets the limits, then the value, from the fields; with LimitValue the value
+    /// stays within the limits.
+    /// </summary>
     public class GH_ControlKnobOptionsForm : Form
     {
-        public string KnobName { get; set; } = string.Empty;
+        private readonly TextBox _value = new() { Name = "Value" };
+        private readonly TextBox _minimum = new() { Name = "Minimum" };
+        private readonly TextBox _maximum = new() { Name = "Maximum" };
+        private decimal _exact;
+
+        public GH_ControlKnobOptionsForm()
+        {
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            ClientSize = new Size(220, 130);
+            var fields = new[] { _value, _minimum, _maximum };
+            for (int i = 0; i < fields.Length; i++)
+            {
+                Controls.Add(new Label { Text = fields[i].Name, Bounds = new Rectangle(8, 11 + i * 28, 64, 20) });
+                fields[i].Bounds = new Rectangle(76, 8 + i * 28, 136, 20);
+                Controls.Add(fields[i]);
+            }
+            var ok = new Button { Text = "OK", Bounds = new Rectangle(56, 96, 75, 26) };
+            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(137, 96, 75, 26) };
+            ok.Click += (_, _) => Accept();
+            Controls.AddRange(new Control[] { ok, cancel });
+            AcceptButton = ok;
+            CancelButton = cancel;
+        }
+
+        public string KnobName { get => Text; set => Text = value; }
         public string DisplayFormat { get; set; } = string.Empty;
         public int Decimals { get; set; }
         public bool LimitValue { get; set; }
         public decimal MinimumValue { get; set; }
         public decimal MaximumValue { get; set; }
-        public decimal Value { get; set; }
+
+        public decimal Value
+        {
+            get => _exact;
+            set => _exact = LimitValue ? Math.Min(Math.Max(value, MinimumValue), MaximumValue) : value;
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            _value.Text = Value.ToString(CultureInfo.InvariantCulture);
+            _minimum.Text = MinimumValue.ToString(CultureInfo.InvariantCulture);
+            _maximum.Text = MaximumValue.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>A field that holds no number keeps the dialog open.</summary>
+        private void Accept()
+        {
+            if (!Parse(_minimum, out var minimum) || !Parse(_maximum, out var maximum) || !Parse(_value, out var value)) return;
+            MinimumValue = minimum;
+            MaximumValue = maximum;
+            Value = value;
+            DialogResult = DialogResult.OK;
+        }
+
+        private static bool Parse(TextBox field, out decimal number) =>
+            decimal.TryParse(field.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
     }
 
     public static class GH_WindowsFormUtil

@@ -24,12 +24,13 @@ namespace KangarooSolver
         object? Output(List<Particle> p);
     }
 
+    /// <summary>PPos, PIndex, Move and Weighting are unset until the goal sets them.</summary>
     public abstract class GoalObject : IGoal
     {
-        public Point3d[] PPos { get; set; } = new Point3d[0];
-        public int[] PIndex { get; set; } = new int[0];
-        public Vector3d[] Move { get; set; } = new Vector3d[0];
-        public double[] Weighting { get; set; } = new double[0];
+        public Point3d[] PPos { get; set; }
+        public int[] PIndex { get; set; }
+        public Vector3d[] Move { get; set; }
+        public double[] Weighting { get; set; }
 
         public abstract void Calculate(List<Particle> p);
         public virtual object? Output(List<Particle> p) => null;

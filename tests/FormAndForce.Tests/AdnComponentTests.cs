@@ -77,6 +77,24 @@ public class AdnComponentTests
     }
 
     [Fact]
+    public void KnobDoubleClickTakesTheTypedValueAndRefusesEqualLimits()
+    {
+        var host = new Host();
+        var option = host.Place(new SOption_adn());
+        host.Doc.NewSolution(false);
+        var row = Host.PanelRow(option, 0);
+        var iterationsKnob = new PointF(row.X - 14, row.Y + 46 + 30);
+        Host.TypeIntoExactValueDialog(("Value", "3"));
+        host.Canvas.DoubleClick(iterationsKnob);
+        Assert.Equal(3, option.Settings.Iterations);
+        Assert.Equal(3, Host.Out<BJF_NewtonSolver>(option, 0).Single().Option.Iterations);
+
+        Host.TypeIntoExactValueDialog(("Minimum", "5"), ("Maximum", "5"), ("Value", "5"));
+        host.Canvas.DoubleClick(iterationsKnob);
+        Assert.Equal(3, option.Settings.Iterations);
+    }
+
+    [Fact]
     public void SolverStepsTheAdnSolverToEquilibrium()
     {
         var host = new Host();

@@ -74,8 +74,11 @@ public class GeoComponentTests
         var (log, plain) = Run(null);
         Assert.True(log.Last() < 1e-3 * log[0], string.Join(",", log));
 
-        var goal = new Physical.Angle2(new Line(Host.ArchPoints[1], Host.ArchPoints[2]), new Line(Host.ArchPoints[2], Host.ArchPoints[3]), 0.5, 0.1);
-        var (_, held) = Run(goal);
-        Assert.True(Math.Abs(CrownAngle(held) - 0.5) < Math.Abs(CrownAngle(plain) - 0.5) - 0.05, $"{CrownAngle(held)} {CrownAngle(plain)}");
+        // The same goal built from lines and by particle index (the free nodes come first in V_all).
+        foreach (var goal in new[] { new Physical.Angle2(new Line(Host.ArchPoints[1], Host.ArchPoints[2]), new Line(Host.ArchPoints[2], Host.ArchPoints[3]), 0.5, 0.1), new Physical.Angle2(0.1, 0.5, 0, 1, 1, 2) })
+        {
+            var (_, held) = Run(goal);
+            Assert.True(Math.Abs(CrownAngle(held) - 0.5) < Math.Abs(CrownAngle(plain) - 0.5) - 0.05, $"{CrownAngle(held)} {CrownAngle(plain)}");
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Windows.Forms;
+using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
@@ -79,6 +81,21 @@ internal sealed class Host
         var box = attributes.ContentBox;
         float width = (Math.Max(box.Width, 260) - 20) / 4;
         Canvas.Click(new PointF(box.Left + 4 + button * (width + 4) + width / 2, box.Bottom + 16));
+    }
+
+    /// <summary>Once the exact-value dialog is open, types into its fields and presses OK.</summary>
+    public static void TypeIntoExactValueDialog(params (string Field, string Text)[] fields)
+    {
+        EventHandler? typing = null;
+        typing = (_, _) =>
+        {
+            var form = Application.OpenForms.OfType<GH_ControlKnobOptionsForm>().FirstOrDefault();
+            if (form == null) return;
+            Application.Idle -= typing;
+            foreach (var (field, text) in fields) form.Controls[field].Text = text;
+            ((Button)form.AcceptButton).PerformClick();
+        };
+        Application.Idle += typing;
     }
 
     /// <summary>A front view of the given size with what draw puts on it.</summary>
