@@ -73,7 +73,7 @@ namespace Grasshopper.Kernel.Attributes
             }
         }
 
-        /// <summary>Wires on their channel; the capsule with grips, name and message on Objects.</summary>
+        /// <summary>Wires on their channel; the capsule with grips and name on Objects.</summary>
         protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             if (channel == GH_CanvasChannel.Wires)
@@ -120,8 +120,6 @@ namespace Grasshopper.Kernel.Attributes
                 graphics.DrawString(input.NickName, GH_FontServer.StandardAdjusted, Brushes.Black, input.Attributes.Bounds, near);
             foreach (var output in Owner.Params.Output)
                 graphics.DrawString(output.NickName, GH_FontServer.StandardAdjusted, Brushes.Black, output.Attributes.Bounds, far);
-            if (!string.IsNullOrEmpty(Owner.Message))
-                graphics.DrawString(Owner.Message, GH_FontServer.StandardAdjusted, Brushes.Black, Bounds.Left, Bounds.Bottom + 2);
         }
 
         private static GraphicsPath RoundedRectangle(RectangleF r, float radius)
@@ -174,7 +172,6 @@ namespace Grasshopper.GUI.Canvas
         public Bitmap Bitmap { get; }
         public Graphics Graphics { get; }
         public GH_Viewport Viewport { get; } = new();
-        public int RefreshCount { get; private set; }
 
         /// <summary>The text box an attribute opened on this canvas, if any.</summary>
         public Base.GH_TextBoxInputBase? ActiveTextInput { get; internal set; }
@@ -184,7 +181,6 @@ namespace Grasshopper.GUI.Canvas
 
         public void Refresh()
         {
-            RefreshCount++;
             Graphics.Clear(Color.FromArgb(212, 208, 200));
             foreach (var channel in new[] { GH_CanvasChannel.Wires, GH_CanvasChannel.Objects, GH_CanvasChannel.Overlay })
                 foreach (var attributes in AllAttributes) attributes.RenderToCanvas(this, channel);

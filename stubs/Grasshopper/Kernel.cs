@@ -101,15 +101,12 @@ namespace Grasshopper.Kernel
         public void AddGenericParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddLineParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddTextParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
-        public void AddTextParameter(string name, string nickName, string description, GH_ParamAccess access, string @default) => Add(name, nickName, access, new[] { @default });
         public void AddPointParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddVectorParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
-        public void AddVectorParameter(string name, string nickName, string description, GH_ParamAccess access, Vector3d @default) => Add(name, nickName, access, new object[] { @default });
         public void AddNumberParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddNumberParameter(string name, string nickName, string description, GH_ParamAccess access, double @default) => Add(name, nickName, access, new object[] { @default });
         public void AddIntegerParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddIntegerParameter(string name, string nickName, string description, GH_ParamAccess access, int @default) => Add(name, nickName, access, new object[] { @default });
-        public void AddBooleanParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddBooleanParameter(string name, string nickName, string description, GH_ParamAccess access, bool @default) => Add(name, nickName, access, new object[] { @default });
         public void AddPlaneParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
         public void AddCurveParameter(string name, string nickName, string description, GH_ParamAccess access) => Add(name, nickName, access, new object[0]);
@@ -133,7 +130,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
         bool SetData(int index, object data);
@@ -231,23 +227,16 @@ namespace Grasshopper.Kernel
 
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
-            Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
+            Name = name; NickName = nickname;
             RegisterInputParams(new GH_InputParamManager(this));
             RegisterOutputParams(new GH_OutputParamManager(this));
         }
 
         public string Name { get; }
         public string NickName { get; set; }
-        public string Description { get; }
-        public string Category { get; }
-        public string SubCategory { get; }
-        public string Message { get; set; } = string.Empty;
         public GH_ComponentParamServer Params { get; } = new();
         public IGH_Attributes Attributes => m_attributes;
         public bool Expired { get; private set; } = true;
-        public int UndoRecordCount { get; private set; }
-        public int ObjectChangedCount { get; private set; }
-        public int PreviewExpiredCount { get; private set; }
         internal GH_Document? Document { get; set; }
 
         public abstract Guid ComponentGuid { get; }
@@ -259,10 +248,8 @@ namespace Grasshopper.Kernel
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void BeforeSolveInstance() { }
-        protected virtual void AfterSolveInstance() { }
 
         public virtual void CreateAttributes() => m_attributes = new GH_ComponentAttributes(this);
-        public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual bool Write(GH_IWriter writer) => true;
         public virtual bool Read(GH_IReader reader) => true;
@@ -288,11 +275,11 @@ namespace Grasshopper.Kernel
 
         public GH_Document? OnPingDocument() => Document;
 
-        public void RecordUndoEvent(string name) => UndoRecordCount++;
+        public void RecordUndoEvent(string name) { }
 
-        public void OnObjectChanged(GH_ObjectEventType type) => ObjectChangedCount++;
+        public void OnObjectChanged(GH_ObjectEventType type) { }
 
-        public void ExpirePreview(bool redraw) => PreviewExpiredCount++;
+        public void ExpirePreview(bool redraw) { }
 
         /// <summary>Expires this and everything downstream; recompute runs a new solution.</summary>
         public void ExpireSolution(bool recompute)
@@ -321,7 +308,6 @@ namespace Grasshopper.Kernel
                 .Where(i => Params.Input[i].Access == GH_ParamAccess.item).Select(i => inputs[i].Count).DefaultIfEmpty(1).Max());
             for (int iteration = 0; iteration < iterations; iteration++)
                 SolveInstance(new GH_DataAccess(this, inputs, iteration));
-            AfterSolveInstance();
         }
     }
 
@@ -342,7 +328,6 @@ namespace Grasshopper.Kernel
             component.Document = this;
             component.CreateAttributes();
             component.Attributes.Pivot = pivot;
-            component.AddedToDocument(this);
         }
 
         public void RemoveObject(GH_Component component)

@@ -78,7 +78,6 @@ namespace Rhino.Display
     public class DisplayPipeline
     {
         private readonly Graphics _graphics;
-        private readonly Stack<bool> _depthTesting = new(), _depthWriting = new();
 
         public DisplayPipeline(Graphics graphics, RhinoViewport viewport)
         {
@@ -89,10 +88,11 @@ namespace Rhino.Display
 
         public RhinoViewport Viewport { get; }
 
-        public void PushDepthTesting(bool enable) => _depthTesting.Push(enable);
-        public void PopDepthTesting() => _depthTesting.Pop();
-        public void PushDepthWriting(bool enable) => _depthWriting.Push(enable);
-        public void PopDepthWriting() => _depthWriting.Pop();
+        // Everything is drawn flat in call order, so depth testing and writing change nothing.
+        public void PushDepthTesting(bool enable) { }
+        public void PopDepthTesting() { }
+        public void PushDepthWriting(bool enable) { }
+        public void PopDepthWriting() { }
 
         public void DrawLine(Line line, Color color, int thickness)
         {

@@ -10,7 +10,6 @@ namespace Rhino.Geometry
 
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
-        public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
         public static Point3d Origin => new(0, 0, 0);
         public static Point3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
@@ -24,8 +23,6 @@ namespace Rhino.Geometry
         public static Point3d operator -(Point3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator *(Point3d a, double t) => new(a.X * t, a.Y * t, a.Z * t);
-        public static Point3d operator *(double t, Point3d a) => a * t;
-        public static Point3d operator /(Point3d a, double t) => new(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object? obj) => obj is Point3d p && p == this;
@@ -77,10 +74,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d a, double t) => new(a.X * t, a.Y * t, a.Z * t);
         public static Vector3d operator *(double t, Vector3d a) => a * t;
         public static Vector3d operator /(Vector3d a, double t) => new(a.X / t, a.Y / t, a.Z / t);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
-        public override bool Equals(object? obj) => obj is Vector3d v && v == this;
-        public override int GetHashCode() => (X, Y, Z).GetHashCode();
         public override string ToString() => $"{X:0.###},{Y:0.###},{Z:0.###}";
     }
 
@@ -187,14 +180,6 @@ namespace Rhino.Geometry
             if (!box.IsValid) return;
             Union(box.Min);
             Union(box.Max);
-        }
-
-        public void Inflate(double amount)
-        {
-            if (!IsValid) return;
-            var d = new Vector3d(amount, amount, amount);
-            Min -= d;
-            Max += d;
         }
     }
 }

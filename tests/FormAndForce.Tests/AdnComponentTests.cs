@@ -29,14 +29,19 @@ public class AdnComponentTests
         host.Doc.NewSolution(false);
         Assert.True(expected(Assert.IsType<NewtonPenaltyOptions>(Assert.Single(component.Params.Output[0].VolatileData))));
 
-        foreach (var (index, values) in new[] { (2, new object[] { -1.0 }), (0, new object[] { -1 }), (0, new object[] { 0, 1 }) })
+        foreach (var (index, values, targets, error) in new[]
+        {
+            (2, new object[] { -1.0 }, 1, "finite and non-negative"),
+            (0, new object[] { -1 }, 1, "index -1 must be non-negative"),
+            (0, new object[] { 0, 1 }, 3, "target count must be 1 or match"),
+        })
         {
             var kept = component.Params.Input[index].PersistentData.ToArray();
             host.Input(component, index, values);
-            if (index == 0) host.Input(component, 1, target, target, target);
+            host.Input(component, 1, Enumerable.Repeat(target, targets).ToArray());
             component.ExpireSolution(true);
             Assert.Empty(component.Params.Output[0].VolatileData);
-            Assert.Single(component.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+            Assert.Contains(error, Assert.Single(component.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
             host.Input(component, index, kept);
             host.Input(component, 1, target);
         }

@@ -90,6 +90,9 @@ public class ModelComponentTests
     public void WriteThenReadKeepsSettingsAndTolerance()
     {
         var model = new FormAndForce_GH.ModelConst();
+        var saved = new GH_Chunk();
+        saved.SetDouble("FAF.Model.Tolerance", 0.01);
+        model.Read(saved);
         model.Display.ShowLoadIds = false;
         model.Display.ResidualScale = 2.5;
         var chunk = new GH_Chunk();
@@ -98,6 +101,6 @@ public class ModelComponentTests
         restored.Read(chunk);
         Assert.False(restored.Display.ShowLoadIds);
         Assert.Equal(2.5, restored.Display.ResidualScale);
-        Assert.Equal(model.Tolerance, restored.Tolerance);
+        Assert.Equal(0.01, restored.Tolerance);
     }
 }
