@@ -3,8 +3,8 @@
 // hands mouse events at a canvas point to the attributes under it.
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Grasshopper.GUI;
