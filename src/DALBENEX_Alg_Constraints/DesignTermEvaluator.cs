@@ -162,9 +162,9 @@ internal static class DesignTermEvaluator
     private static double Multiplier(SolverState state, IDesignTerm term, double reference, double equilibrium, bool squaredResidual)
     {
         // Relative mode makes a term start at Weight times the equilibrium energy. With weight 1,
-        // equilibrium 2 and reference 4, the multiplier is 0.5. The floor keeps a zero reference
-        // finite.
-        if (term.WeightMode == WeightMode.Relative) return term.Weight * equilibrium / Math.Max(reference, ScaleFloor);
+        // equilibrium 2 and reference 4, the multiplier is 0.5. A term with no reference energy,
+        // such as a constraint already met, takes the absolute multiplier below.
+        if (term.WeightMode == WeightMode.Relative && reference > ScaleFloor) return term.Weight * equilibrium / reference;
         if (!state.Normalized) return term.Weight;
         var scale = term.Quantity switch
         {

@@ -265,15 +265,10 @@ internal static class DenseLinearAlgebra
                 }
             }
 
-            // A near-zero pivot is nudged by 1e-10 before giving up; this only rescues pivots
-            // within roughly 1e-14 of -1e-10 or above zero.
+            // A near-zero pivot means the matrix is singular; the caller then falls back to least
+            // squares.
             if (pivotValue < 1.0e-14)
-            {
-                a[pivotIndex, pivotIndex] += 1.0e-10;
-                pivotValue = Math.Abs(a[pivotIndex, pivotIndex]);
-                if (pivotValue < 1.0e-14)
-                    throw new InvalidOperationException("Matrix is singular.");
-            }
+                throw new InvalidOperationException("Matrix is singular.");
 
             if (swapRow != pivotIndex)
             {

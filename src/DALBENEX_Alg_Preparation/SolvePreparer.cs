@@ -41,10 +41,10 @@ internal static class SolvePreparer
         var freeCount = free.Length;
         var orderedVertices = order.Select(i => vertices[i]).ToArray();
 
-        // Edge endpoints are rewritten to internal indices, so every later edge test compares
-        // against freeCount.
+        // Edge endpoints are checked, then rewritten to internal indices, so every later edge test
+        // compares against freeCount.
+        ValidateEdges(dalbenexCase.Edges, vertices.Length);
         var edges = dalbenexCase.Edges.Select(e => (Start: inverseOrder[e.Item1], End: inverseOrder[e.Item2])).ToArray();
-        ValidateEdges(edges, vertices.Length);
         var mask = (dalbenexCase.EdgeMask ?? Enumerable.Repeat(true, edges.Length).ToArray()).ToArray();
         if (mask.Length != edges.Length)
         {
@@ -62,11 +62,11 @@ internal static class SolvePreparer
         var activeEdges = edges.Where((_, i) => activeMask[i]).ToArray();
         var activeMap = Enumerable.Range(0, edges.Length).Where(i => activeMask[i]).ToArray();
         var forcesArray = dalbenexCase.Forces.ToArray();
-        // A per-edge list is filtered down to the active edges. Any other list must already match
-        // the active edges one to one, or the check below throws.
+        // A per-edge list, or a per-enabled-edge list, is filtered down to the active edges.
+        var enabled = Enumerable.Range(0, edges.Length).Where(i => mask[i]).ToArray();
         var forces = forcesArray.Length == edges.Length
             ? forcesArray.Where((_, i) => activeMask[i]).ToArray()
-            : forcesArray;
+            : forcesArray.Where((_, i) => activeMask[enabled[i]]).ToArray();
 
         if (forces.Length != activeEdges.Length)
         {

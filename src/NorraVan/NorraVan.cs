@@ -65,7 +65,7 @@ namespace NorraVan
             // twice in the centroid.
             int[] indices = VertexIds
                 .Distinct()
-                .Select(id => context.VertexIndex(id, requireFree: true))
+                .Select(id => context.VertexIndex(id, requireFree: false))
                 .ToArray();
             // Three distinct points always fit a plane exactly; fewer leave the normal undefined.
             if (indices.Length < 3) throw new ArgumentException("Coplanar points requires at least three distinct vertices.", nameof(VertexIds));
@@ -118,8 +118,8 @@ namespace NorraVan
             jacobian[0, edge] = 1.0;
             double solverTarget = context.ToSolverForce(Target);
             // A zero force counts as tension here, so a hard negative target on an edge at zero
-            // force also throws.
-            if (Strength == ConstraintStrength.Hard
+            // force also throws. A zero target fits either sign.
+            if (Strength == ConstraintStrength.Hard && solverTarget != 0.0
                 && Math.Sign(solverTarget) != (context.Forces[edge] < 0.0 ? -1 : 1))
             {
                 throw new InvalidOperationException($"Hard force target on edge {EdgeId} conflicts with its fixed tension/compression sign.");

@@ -22,6 +22,7 @@ public sealed class ConsensusAdmmCoordinator
     private readonly double _lengthScale;
     private readonly double _forceScale;
     private bool _initialized;
+    private bool _inputsCleared;
 
     public ConsensusAdmmCoordinator(
         IEnumerable<BJF_Cell> cells,
@@ -102,6 +103,14 @@ public sealed class ConsensusAdmmCoordinator
     public ConsensusAdmmResidual Sweep()
     {
         Initialize();
+        // After a finished Solve cleared the proximal inputs, they are published again and the
+        // caches that clearing dropped are rebuilt, so this sweep still pulls toward consensus.
+        if (_inputsCleared)
+        {
+            PublishInputs(_history.Count);
+            foreach (BJF_Cell cell in _cells) cell.Cache();
+            _inputsCleared = false;
+        }
         // Previous consensus values are copied before the averaging below overwrites them. The
         // dual residual needs the old values.
         Dictionary<int, Point3d> previousPositions = _zPositions.ToDictionary(
@@ -222,6 +231,7 @@ public sealed class ConsensusAdmmCoordinator
         // consensus once solving ends.
         foreach (IProblemSolver<BarJointFrame> solver in _solvers.Values)
             solver.SetProximalInput(SolverProximalInput.Empty);
+        _inputsCleared = true;
         return result;
     }
 

@@ -128,11 +128,14 @@ internal static class HarmonizationSolver
             proxMu,
             hardA,
             hardB);
+        var unclipped = initial.ToArray();
         ProjectForcesInPlace(initial, lower, upper);
         var (_, initialGradient) = ScoreGradient(state, system, initial);
-        // When hard constraints exist, the equality check alone is enough to accept the result,
-        // and the bound multipliers are not checked.
-        if (hardA.GetLength(0) > 0 && EqualitySatisfied(initial, hardA, hardB, tolerance))
+        // The damping pulls toward the centre in the solve, so the optimality test counts it too.
+        for (var i = 0; i < count; i++) initialGradient[i] += proxMu * (initial[i] - center[i]);
+        // When hard constraints exist and no force was clipped, the equality check alone is enough
+        // to accept the result, and the bound multipliers are not checked.
+        if (hardA.GetLength(0) > 0 && EqualitySatisfied(initial, hardA, hardB, tolerance) && initial.SequenceEqual(unclipped))
             return initial;
         if (KktOk(
             initial,
@@ -169,6 +172,7 @@ internal static class HarmonizationSolver
             ProjectForcesInPlace(forces, lower, upper);
 
             var (_, gradient) = ScoreGradient(state, system, forces);
+            for (var i = 0; i < count; i++) gradient[i] += proxMu * (forces[i] - center[i]);
             if (KktOk(forces, gradient, state.ForceSigns, lower, upper, tolerance))
                 break;
             var releaseIndex = -1;
@@ -177,6 +181,8 @@ internal static class HarmonizationSolver
             var move = double.NegativeInfinity;
             for (var i = 0; i < count; i++)
             {
+                // A zero-sign force stays pinned at 0 and is never released.
+                if (state.ForceSigns[i] == 0) continue;
                 // At the lower bound, a gradient below -tolerance means the score would fall if
                 // the force increased. The force with the most negative gradient is released.
                 if (Math.Abs(forces[i] - lower[i]) < 1e-12 &&
@@ -370,14 +376,9 @@ internal static class HarmonizationSolver
     {
         for (var i = 0; i < forces.Count; i++)
         {
-            // A zero-sign force is pinned at 0, yet this test still requires its gradient to be
-            // within tolerance.
+            // A zero-sign force is pinned at 0, so its gradient has no sign to meet.
             if (signs[i] == 0d)
-            {
-                if (Math.Abs(gradient[i]) > tolerance)
-                    return false;
                 continue;
-            }
             if (Math.Abs(forces[i] - lower[i]) < 1e-12)
             {
                 if (gradient[i] < -tolerance)

@@ -83,6 +83,21 @@ internal sealed class Host
         Canvas.Click(new PointF(box.Left + 4 + button * (width + 4) + width / 2, box.Bottom + 16));
     }
 
+    /// <summary>Clicks a Solver's Run, and its Pause once the residual log holds limit values.</summary>
+    public void Run(GH_Component solver, int limit)
+    {
+        Doc.SolutionEnd += PauseAtLimit;
+        ClickSolver(solver, 2);
+        Doc.SolutionEnd -= PauseAtLimit;
+
+        void PauseAtLimit(object? sender, EventArgs e)
+        {
+            if (Out<double>(solver, 2).Count < limit) return;
+            Doc.SolutionEnd -= PauseAtLimit;
+            ClickSolver(solver, 3);
+        }
+    }
+
     /// <summary>Once the exact-value dialog is open, types into its fields and presses OK.</summary>
     public static void TypeIntoExactValueDialog(params (string Field, string Text)[] fields)
     {

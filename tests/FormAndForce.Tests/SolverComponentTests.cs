@@ -139,6 +139,43 @@ public class SolverComponentTests
     }
 
     [Fact]
+    public void RunMeetsConstraintsOnSupportsAlreadyMetOrInConflict()
+    {
+        // A coplanar constraint may list a support (3), and a soft target met at the start must
+        // not swamp the equilibrium: both runs complete.
+        Assert.StartsWith("State: Completed", Status(Run(Constraint(new Constraint_ifdt_coplanar(), [0, 1, 2, 3]))));
+        Assert.StartsWith("State: Completed", Status(Run(Constraint(new Constraint_ifdt_vertex_target(), [1], Host.ArchPoints[2]))));
+        // Two hard targets that disagree make a singular system, solved in the least-squares sense.
+        var crown = Run(Constraint(new Constraint_ifdt_vertex_target(), [1], new Point3d(2, 0, 1.5), true),
+            Constraint(new Constraint_ifdt_vertex_target(), [1], new Point3d(2, 0, 1.7), true));
+        Assert.Equal(1.6, Host.Out<Model>(crown, 0).Single().Frame!.V_all[1].Z, 3);
+        // A hard force target of zero fits either sign.
+        var zero = Run(Constraint(new Constraint_ifdt_force_target(), [1], 0.0, true));
+        Assert.DoesNotContain("Faulted", Status(zero));
+        Assert.Equal(0, Host.Out<Model>(zero, 0).Single().Frame!.EdgeFs[1], 3);
+
+        static string Status(GH_Component solve) => (string)solve.Params.Output[1].VolatileData[0];
+        static (GH_Component, object[], object?, bool) Constraint(GH_Component component, object[] ids, object? value = null, bool hard = false) => (component, ids, value, hard);
+        static GH_Component Run(params (GH_Component Component, object[] Ids, object? Value, bool Hard)[] constraints)
+        {
+            var host = new Host();
+            var model = host.Arch();
+            var option = host.Place(new SOption_ifdt());
+            foreach (var (component, ids, value, hard) in constraints)
+            {
+                host.Place(component);
+                host.Input(component, 0, ids);
+                if (value != null) host.Input(component, 1, value);
+                if (hard) host.Input(component, 2, true);
+                host.Wire(component, 0, option, 1);
+            }
+            var solve = host.Solver(model, option, initial: true);
+            host.Run(solve, 60);
+            return solve;
+        }
+    }
+
+    [Fact]
     public void RunWithoutIterativeSolversPausesWithAWarning()
     {
         var host = new Host();

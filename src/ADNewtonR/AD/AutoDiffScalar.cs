@@ -140,7 +140,7 @@ internal sealed class AutoDiffScalar
     public static AutoDiffScalar operator /(AutoDiffScalar a, AutoDiffScalar b)
     {
         EnsureSameSize(a, b);
-        return a * b.Pow(-1.0);
+        return b.Value < 0.0 ? -(a * (-b).Pow(-1.0)) : a * b.Pow(-1.0);
     }
 
     public static AutoDiffScalar operator /(AutoDiffScalar a, double b)

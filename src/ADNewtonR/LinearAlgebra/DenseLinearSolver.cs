@@ -12,7 +12,7 @@ internal static class DenseLinearSolver
             var solution = eigenMatrix.Solve(
                 new EigenCore.Core.Dense.VectorXD(rhs),
                 default(EigenCore.Core.Dense.LinearAlgebra.DenseSolverType));
-            return FromVector(solution, rhs.Length);
+            return FromVector(solution, matrix.GetLength(1));
         }
         catch
         {
@@ -106,12 +106,7 @@ internal static class DenseLinearSolver
             }
 
             if (pivotAbs < 1e-14)
-            {
-                a[k, k] += 1e-10;
-                pivotAbs = Math.Abs(a[k, k]);
-                if (pivotAbs < 1e-14)
-                    throw new InvalidOperationException("Matrix is singular.");
-            }
+                throw new InvalidOperationException("Matrix is singular.");
 
             if (pivot != k)
             {

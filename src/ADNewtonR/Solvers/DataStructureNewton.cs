@@ -1249,7 +1249,7 @@ public static class DataStructureNewton
     /// S_fixed.
     /// </summary>
     private static bool IsSupportNode(NewtonStructure data, int nodeIndex)
-        => nodeIndex >= data.FreeCount || data.S_fixed.ContainsKey(nodeIndex);
+        => nodeIndex >= data.FreeCount || data.S_fixed?.ContainsKey(nodeIndex) == true;
 
     private static bool[] ConstraintDof(NewtonStructure data, int nodeIndex)
         => NewtonConstraints.GetDof(data, nodeIndex);

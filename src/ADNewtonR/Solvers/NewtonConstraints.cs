@@ -10,7 +10,7 @@ internal static class NewtonConstraints
     /// </summary>
     public static bool IsCoordinateFixed(NewtonStructure data, int nodeIndex, int axis)
     {
-        return data.S_fixed.TryGetValue(nodeIndex, out var supports) && supports is not null
+        return data.S_fixed?.TryGetValue(nodeIndex, out var supports) == true && supports is not null
             ? supports[axis]
             : nodeIndex >= data.FreeCount;
     }
@@ -21,7 +21,7 @@ internal static class NewtonConstraints
     /// </summary>
     public static bool[] GetDof(NewtonStructure data, int nodeIndex)
     {
-        return data.S_fixed.TryGetValue(nodeIndex, out var supports) && supports is not null
+        return data.S_fixed?.TryGetValue(nodeIndex, out var supports) == true && supports is not null
             ? supports
             : nodeIndex >= data.FreeCount
                 ? [true, true, true, false, false, false]

@@ -30,11 +30,11 @@ namespace FAF.DataStructure
                     if (V[i].DistanceTo(S[j]) < tol)
                     {
                         V_fixed.Add(V[i]);
-                        // A node within tol of several supports is added to V_fixed once per
-                        // match, and S_ff.Add throws on the repeated key.
+                        // A node within tol of several supports is fixed once, by the first.
                         S_ff.Add(index_f, S_f[j]);
                         index_f++;
                         flag = true;
+                        break;
                     }
                 }
 
