@@ -190,7 +190,9 @@ namespace DALBENEX_Geo
                 // This is force per unit length. Example: N = -4 on a bar of length 2 gives 2.
                 List<double> Fpossi = Indexpos.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
                 List<double> Fnegsi = Indexneg.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
-                if (Fpossi.Count > 0)
+                // Zero forces add nothing to the sum, so a node whose only non-positive forces are
+                // zero gets no compression move.
+                if (Fpossi.Sum() > 0)
                     moves_com[i] = Ratio * v_adj_R[i][0] / Fpossi.Sum();
                 else moves_com[i] = Vector3d.Zero;
                 if (Fnegsi.Count > 0)

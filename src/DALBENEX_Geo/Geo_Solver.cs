@@ -290,10 +290,10 @@ namespace DALBENEX_Geo
             var vectorsMov = Customized.Alg_VMove_New(
                 problem.V_all, problem.EdgeFs, Ratio,
                 V_Adj_V, V_Adj_E, V_Adj_D, V_Adj_R);
-            // Starts from a copy of the current points so that, with Ratio zero, only position
-            // targets move nodes.
+            // Starts from a copy of the current points so that, with Ratio non-positive, only
+            // position targets move nodes.
             var targetVertices = CopyPoints(problem.V_all);
-            if (Ratio != 0)
+            if (Ratio > 0)
             {
                 switch (Option.UpdateMethod)
                 {

@@ -410,9 +410,9 @@ namespace DALBENEX_Geo
                 }
             }
 
-            // Any finite energy beats MaxValue, so the best attempt replaces V even when every
-            // step raised the energy.
-            if (trialPoints != null)
+            // The best attempt replaces V only when it does not raise the energy; otherwise the
+            // points stay.
+            if (trialPoints != null && bestEnergy <= currentEnergy + 1e-12)
             {
                 resultPoints = trialPoints;
             }
@@ -517,7 +517,7 @@ namespace DALBENEX_Geo
                 }
             }
 
-            if (trialPoints != null)
+            if (trialPoints != null && bestEnergy <= currentEnergy + 1e-12)
             {
                 resultPoints = trialPoints;
             }

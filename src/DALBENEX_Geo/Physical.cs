@@ -84,7 +84,7 @@ namespace DALBENEX_Geo
                     // Compression or zero force (<= 0) gives +1 and tension gives -1, so the two
                     // kinds of member push the node in opposite directions.
                     var dirs_V = Fs.Select(q => q <= 0 ? 1.0 : -1.0).ToList();
-                    // A node with no neighbours has t = 0, which makes the division below 0/0.
+                    // A node with no neighbours has t = 0 and does not move.
                     var t = v_adj_v[i].Count;
                     var vecs = v_adj_v[i].Select((j, n) =>
                     {
@@ -98,7 +98,7 @@ namespace DALBENEX_Geo
                         vec += vecs[k] * dirs_V[k];
                     }
 
-                    Move[i] = rs[i] * vec / t;
+                    Move[i] = t == 0 ? Vector3d.Zero : rs[i] * vec / t;
                 });
             }
             private Vector3d NormalVecOfA_OnB(Vector3d A, Vector3d B)

@@ -52,6 +52,7 @@ namespace DALBENEX_Geo
                         S_ff.Add(index, S_f[j]);
                         index++;
                         isMatched = true;
+                        break;
                     }
                 }
 
@@ -282,9 +283,9 @@ namespace DALBENEX_Geo
 
                 // 顶点全局集合
                 V_LocalToGlobal = V_int.ToList();
-                // An outer vertex that is also in V_int appears twice in the list. The dictionary
-                // then maps it to the later index.
-                if (includeExternal) V_LocalToGlobal.AddRange(extOuterVerts);
+                // An outer vertex that is also in V_int, as inner vertices are under a symmetric
+                // Adj_ext, keeps its V_int index.
+                if (includeExternal) V_LocalToGlobal.AddRange(extOuterVerts.Except(V_int));
 
                 // 顶点双射
                 V_GlobalToLocal = new Dictionary<int, int>();
@@ -344,9 +345,9 @@ namespace DALBENEX_Geo
                 // Adj_ext(key=边界内顶点 g1, value[g2][eExt]=外部顶点 g2) 是对称写的
                 if (includeExternal)
                 {
-                    // Adj_ext has no u<v filter, so every entry adds the edge again. If an edge is
-                    // listed under both of its ends, it is added twice and E_adj_ij keeps the last
-                    // pair.
+                    // Adj_ext lists an edge under both of its ends, so each edge is added only the
+                    // first time it is seen.
+                    var addedExt = new HashSet<int>();
                     foreach (var kv in Adj_ext)
                     {
                         int uG = kv.Key; // 边界内
@@ -355,7 +356,7 @@ namespace DALBENEX_Geo
                             int vG = subkv.Key; // 边界外
                             foreach (var eG in subkv.Value)
                             {
-                                if (!E_ext.Contains(eG)) continue; // 只处理 E_ext 的边
+                                if (!E_ext.Contains(eG) || !addedExt.Add(eG)) continue; // 只处理 E_ext 的边
                                 AddEdgeToAdjacency(uG, vG, eG, V_GlobalToLocal, E_GlobalToLocal, v_adj_v, v_adj_e, E_adj_ij);
                             }
                         }
