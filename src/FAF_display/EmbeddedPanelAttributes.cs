@@ -540,7 +540,8 @@ namespace FAF_display
                 PanelSlider<TState> slider = _sliders[i];
                 RectangleF hit = slider.Rail;
                 hit.Inflate(KnobRadius + 3.0f, 10.0f);
-                if (!hit.Contains(e.CanvasLocation)) continue;
+                // A slider in a collapsed section has an empty rail and is not hit.
+                if (slider.Rail.IsEmpty || !hit.Contains(e.CanvasLocation)) continue;
 
                 // One undo event covers the whole drag. Mouse down and move send Preview, and only
                 // mouse up sends Commit.
@@ -600,7 +601,7 @@ namespace FAF_display
             for (int i = 0; i < _sliders.Count; i++)
             {
                 PanelSlider<TState> slider = _sliders[i];
-                if (!GetKnobBounds(slider).Contains(e.CanvasLocation)) continue;
+                if (slider.Rail.IsEmpty || !GetKnobBounds(slider).Contains(e.CanvasLocation)) continue;
 
                 _activeSlider = -1;
                 double currentValue = slider.GetValue(_state);

@@ -641,8 +641,9 @@ public static class Res_Graph
         }
 
         // Uses one more decimal than the step's decade. For example, step 0.2 gives 2 decimals,
-        // and 0.40 is trimmed to "0.4". Very large or tiny values switch to exponent form instead.
-        int decimals = step >= 1.0 ? 0 : Math.Min(8, Math.Max(0, (int)Math.Ceiling(-Math.Log10(step)) + 1));
+        // and 0.40 is trimmed to "0.4"; step 2.5 gives 1, and a whole step none. Very large or
+        // tiny values switch to exponent form instead.
+        int decimals = step >= 1.0 && step == Math.Floor(step) ? 0 : Math.Min(8, Math.Max(0, (int)Math.Ceiling(-Math.Log10(step)) + 1));
         string formatted = value.ToString("F" + decimals, System.Globalization.CultureInfo.InvariantCulture);
         return decimals == 0 ? formatted : formatted.TrimEnd('0').TrimEnd('.');
     }

@@ -91,7 +91,7 @@ namespace FormAndForce_GH
             }
 
             Settings.Normalize();
-            OnObjectChanged(GH_ObjectEventType.DataMapping);
+            OnObjectChanged(GH_ObjectEventType.Options);
             if (changeKind == PanelChangeKind.Commit)
             {
                 ExpireSolution(true);

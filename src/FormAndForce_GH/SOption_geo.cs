@@ -91,7 +91,7 @@ namespace FormAndForce_GH
             Settings.Normalize();
             // Marks the document as modified so the new settings get saved, even for non-commit
             // changes that do not recompute.
-            OnObjectChanged(GH_ObjectEventType.DataMapping);
+            OnObjectChanged(GH_ObjectEventType.Options);
             // Only a committed change re-runs the solution, so the solver output is rebuilt once
             // per finished edit and not on every intermediate value.
             if (changeKind == PanelChangeKind.Commit)
