@@ -113,8 +113,7 @@ public class SolverComponentTests
 
         host.ClickSolver(solve, 1);
         Assert.StartsWith("State: Preheated", Status());
-        host.Doc.SolutionEnd += PauseOnThird;
-        host.ClickSolver(solve, 2);
+        host.Run(solve, 4);
         Assert.StartsWith("State: Paused", Status());
         Assert.Equal(4, Host.Out<double>(solve, 2).Count);
 
@@ -129,13 +128,6 @@ public class SolverComponentTests
         host.ClickSolver(solve, 0);
         Assert.StartsWith("State: Ready", Status());
         Assert.Single(Host.Out<double>(solve, 2));
-
-        void PauseOnThird(object? sender, EventArgs e)
-        {
-            if (Host.Out<double>(solve, 2).Count < 4) return;
-            host.Doc.SolutionEnd -= PauseOnThird;
-            host.ClickSolver(solve, 3);
-        }
     }
 
     [Fact]
