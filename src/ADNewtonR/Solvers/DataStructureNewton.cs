@@ -477,18 +477,18 @@ public static class DataStructureNewton
                 throw new InvalidOperationException($"Edge adjacent to node {nodeIndex} has near-zero length.");
 
             var length = lengthSquared.Sqrt();
-            var transitX = dx / length;
-            var transitY = dy / length;
-            var transitZ = dz / length;
+            var unitX = dx / length;
+            var unitY = dy / length;
+            var unitZ = dz / length;
 
             // Parallel members between the same pair of nodes share one direction, so their forces
             // add up along it.
             foreach (var edgeId in neighbor.EdgeIds)
             {
                 var force = Force(data, local, edgeId);
-                residualX += transitX * force;
-                residualY += transitY * force;
-                residualZ += transitZ * force;
+                residualX += unitX * force;
+                residualY += unitY * force;
+                residualZ += unitZ * force;
             }
         }
 
