@@ -205,7 +205,7 @@ namespace DALBENEX_Alg
             // keeps a length scale of 1.
             double length = Math.Max(1.0, state.Vertices.SelectMany(v => new[] { Math.Abs(v.X), Math.Abs(v.Y), Math.Abs(v.Z) }).DefaultIfEmpty(0.0).Max());
             double force = Math.Max(1.0, Math.Max(state.FullLoads.SelectMany(v => new[] { Math.Abs(v.X), Math.Abs(v.Y), Math.Abs(v.Z) }).DefaultIfEmpty(0.0).Max(), state.Forces.Select(Math.Abs).DefaultIfEmpty(0.0).Max()));
-            return (Math.Max(length, 1e-9), Math.Max(force, 1e-9));
+            return (Math.Max(length, Constants.LengthScaleFloor), Math.Max(force, Constants.ForceScaleFloor));
         }
         private static void ApplyNormalization(SolverState state, double lengthScale, double forceScale)
         {
@@ -225,16 +225,16 @@ namespace DALBENEX_Alg
             double loadScale = loads.SelectMany(v => new[] { Math.Abs(v.X), Math.Abs(v.Y), Math.Abs(v.Z) }).DefaultIfEmpty(0.0).Max();
             // The floor of 1 keeps EpsNorm from being divided by a tiny or zero load size. With no
             // loads and no forces, EpsNorm equals EpsTrue.
-            return Math.Max(1e-12, Math.Max(1.0, Math.Max(loadScale, forces.Select(Math.Abs).DefaultIfEmpty(0.0).Max())));
+            return Math.Max(Constants.ResidualScaleFloor, Math.Max(1.0, Math.Max(loadScale, forces.Select(Math.Abs).DefaultIfEmpty(0.0).Max())));
         }
         private static double MinForceFromBounds((double Minimum, double Maximum)? tension, (double Minimum, double Maximum)? compression, double forceScale, bool normalize)
         {
             // Without bounds the minimum magnitude is 1e-4. Otherwise the smaller of the tension
             // minimum and the absolute compression maximum is used.
-            double minimum = Math.Min(tension?.Minimum ?? 1e-4, Math.Abs(compression?.Maximum ?? -1e-4));
+            double minimum = Math.Min(tension?.Minimum ?? Constants.MinimumForce, Math.Abs(compression?.Maximum ?? -Constants.MinimumForce));
             // The bounds are given in caller units, so they are divided by forceScale when the
             // state is normalized.
-            return normalize ? minimum / Math.Max(forceScale, 1e-9) : minimum;
+            return normalize ? minimum / Math.Max(forceScale, Constants.ForceScaleFloor) : minimum;
         }
         private static (double H, double T, double TolFactor, double GammaFactor) EtaScales(double? eta)
         {

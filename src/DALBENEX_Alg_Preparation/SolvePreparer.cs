@@ -1,6 +1,4 @@
-using DALBENEX_Alg_Constraints;
 using DALBENEX_Alg_Geometry;
-using DALBENEX_Alg_Math;
 using NorraVan;
 using VelvoTor;
 

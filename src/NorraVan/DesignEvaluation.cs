@@ -1,7 +1,6 @@
 namespace NorraVan
 {
     using DALBENEX_Alg_Geometry;
-    using FAF_kernel;
 
     public enum ConstraintStrength
     {

@@ -2,7 +2,6 @@ using DALBENEX_Alg_Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ComponentModel.Design;
 namespace NorraVan
 {
     public sealed record VertexOnCurveConstraint(

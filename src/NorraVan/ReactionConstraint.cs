@@ -37,8 +37,6 @@ public sealed record ReactionConstraint(
         if (TargetMagnitude is < 0.0)
             throw new ArgumentOutOfRangeException(nameof(TargetMagnitude), "Reaction magnitude must be non-negative.");
 
-        Vector3d direction = default;
-        double magnitude = default;
         var (reaction, reactionJacobian) = DesignTermMath.Reaction(context, vertex);
         var values = new List<double>();
         var lower = new List<double>();
@@ -60,17 +58,15 @@ public sealed record ReactionConstraint(
 
         if (TargetDirection is Vector3d targetDirection)
         {
-            direction = targetDirection;
             // Zeroing both basis projections leaves the reaction parallel to the target, so either
             // sense is accepted.
-            var (first, second) = DesignTermMath.NormalBasis(direction);
+            var (first, second) = DesignTermMath.NormalBasis(targetDirection);
             addResidual(first);
             addResidual(second);
         }
 
         if (TargetMagnitude is double targetMagnitude)
         {
-            magnitude = targetMagnitude;
             double actual = reaction.Norm();
             // The gradient of the norm is the unit reaction; at zero the norm has no gradient, so
             // the target direction stands in when there is one.
@@ -89,7 +85,7 @@ public sealed record ReactionConstraint(
             values.Add(actual);
             // The target is converted to solver force units, and equal lower and upper bounds make
             // this row an equality.
-            double limit = context.ToSolverForce(magnitude);
+            double limit = context.ToSolverForce(targetMagnitude);
             lower.Add(limit);
             upper.Add(limit);
             rows.Add(magnitudeRow);

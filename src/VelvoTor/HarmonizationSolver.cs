@@ -19,7 +19,7 @@ internal static class HarmonizationSolver
         var baseCenter = state.Forces.ToArray();
         // The floor of 1e-12 keeps the damping from collapsing to zero when the Hessian diagonal
         // is empty or all zero.
-        var diagonalScale = Math.Max(DenseLinearAlgebra.MedianAbsDiagonal(system.Hessian), 1e-12);
+        var diagonalScale = Math.Max(DenseLinearAlgebra.MedianAbsDiagonal(system.Hessian), Constants.HessianDiagonalScaleFloor);
         var muInit = ProxMuInitRatio * diagonalScale;
         var muMax = Math.Max(muInit, (normalizedMode ? ProxMuMaxRatio : ProxMuMaxRatioNoNormalize) * diagonalScale);
         var (score, _) = ScoreGradient(state, system, baseCenter);

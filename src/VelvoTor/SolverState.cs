@@ -1,5 +1,4 @@
 using DALBENEX_Alg_Geometry;
-using DALBENEX_Alg_Math;
 using NorraVan;
 
 namespace VelvoTor;
