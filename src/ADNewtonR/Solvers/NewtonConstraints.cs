@@ -1,5 +1,3 @@
-using Rhino.Geometry;
-
 namespace ADNewtonR.Solvers;
 
 internal static class NewtonConstraints
