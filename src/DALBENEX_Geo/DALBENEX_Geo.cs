@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using Rhino;
 using KangarooSolver;
 using static DALBENEX_Geo.Utilize;
-using System.Windows.Forms;
 
 namespace DALBENEX_Geo
 {
@@ -90,7 +88,7 @@ namespace DALBENEX_Geo
         /// A method to store three edge incidence matrices as flattened lists: one over all vertices holding only the support columns,
         /// one over the free vertices (E.Count by V.Count - S.Count), and one over the supports (E.Count by S.Count).
         /// </summary>
-        public static void Build_IncidenMatr
+        public static void Build_IncidenceMatrix
             (List<Point3d> V,
              List<Line> E,
              List<int> S,
@@ -178,25 +176,25 @@ namespace DALBENEX_Geo
                 // Zero and negative forces fall in the +1 group, and positive forces in the -1
                 // group.
                 List<double> getpm = Fs.Select(p => p <= 0 ? +1.0 : -1.0).ToList();
-                List<int> Indexpos = new List<int>();
-                List<int> Indexneg = new List<int>();
+                List<int> compressionIndices = new List<int>();
+                List<int> tensionIndices = new List<int>();
                 for (int j = 0; j < getpm.Count; j++)
                 {
                     if (getpm[j] > 0)
-                        Indexpos.Add(j);
+                        compressionIndices.Add(j);
                     if (getpm[j] < 0)
-                        Indexneg.Add(j);
+                        tensionIndices.Add(j);
                 }
                 // This is force per unit length. Example: N = -4 on a bar of length 2 gives 2.
-                List<double> Fpossi = Indexpos.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
-                List<double> Fnegsi = Indexneg.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
+                List<double> compressionDensities = compressionIndices.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
+                List<double> tensionDensities = tensionIndices.Select(p => Math.Abs(Fs[p] / Lens[p])).ToList();
                 // Zero forces add nothing to the sum, so a node whose only non-positive forces are
                 // zero gets no compression move.
-                if (Fpossi.Sum() > 0)
-                    moves_com[i] = Ratio * v_adj_R[i][0] / Fpossi.Sum();
+                if (compressionDensities.Sum() > 0)
+                    moves_com[i] = Ratio * v_adj_R[i][0] / compressionDensities.Sum();
                 else moves_com[i] = Vector3d.Zero;
-                if (Fnegsi.Count > 0)
-                    moves_ten[i] = Ratio * -v_adj_R[i][0] / Fnegsi.Sum();
+                if (tensionDensities.Count > 0)
+                    moves_ten[i] = Ratio * -v_adj_R[i][0] / tensionDensities.Sum();
                 else moves_ten[i] = Vector3d.Zero;
             });
             return new List<Vector3d[]> { moves_ten, moves_com };

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using QuotientGraph;
 using FAF.DataStructure;
 using KangarooSolver;
-using System.Runtime.CompilerServices;
 namespace DALBENEX_Geo
 {
     /// <summary>

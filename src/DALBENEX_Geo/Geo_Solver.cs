@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FAF.DataStructure;
-using KangarooSolver;
 using static DALBENEX_Geo.Physical;
 using QuotientGraph;
 using QGraph_Instance;
@@ -156,7 +155,7 @@ namespace DALBENEX_Geo
             while (countInit < MaxIter_InitHarmonize && deltaEps > StopTol_Harmonize)
             {
                 eps = RefreshResidual(problem);
-                Main.Cal_Homonize(V_Adj_D, V_Adj_E, E_Adj_Ij, V_Adj_r, ref problem.EdgeFs, out var _, problem.IsSelfStress);
+                Main.Cal_Harmonize(V_Adj_D, V_Adj_E, E_Adj_Ij, V_Adj_r, ref problem.EdgeFs, out var _, problem.IsSelfStress);
                 countInit++;
                 deltaEps = Evaluate.delta_epsilon(eps, ref epsList, Window_Harmonize);
             }
@@ -248,11 +247,11 @@ namespace DALBENEX_Geo
             while (count < MaxIter_Harmonize && deltaEps > StopTol_Harmonize)
             {
                 eps = RefreshResidual(problem);
-                // Snapshot before Cal_Homonize so AcceptForceCandidate can blend or roll back; the
+                // Snapshot before Cal_Harmonize so AcceptForceCandidate can blend or roll back; the
                 // merit is taken before the forces change for the same reason.
                 var before=new List<double>(problem.EdgeFs);
                 double meritBefore = AugmentedMerit(problem);
-                Main.Cal_Homonize(V_Adj_D, V_Adj_E, E_Adj_Ij, V_Adj_r, ref problem.EdgeFs, out var _, problem.IsSelfStress);
+                Main.Cal_Harmonize(V_Adj_D, V_Adj_E, E_Adj_Ij, V_Adj_r, ref problem.EdgeFs, out var _, problem.IsSelfStress);
                 foreach (var (edge,fd) in _proximalInput.ForceTargets)
                 {
                     double rho = _proximalInput.RhoForce;
@@ -580,7 +579,7 @@ namespace DALBENEX_Geo
             _nodeGoal.Update(targetVertices);
             // Kangaroo pulls the node goal toward the blended points while honouring the extra
             // goals; the first output must be the point list.
-            var result = _physics.pip(false, _goals, MaxIter_Kangaroo);
+            var result = _physics.Run(false, _goals, MaxIter_Kangaroo);
             if (result.Count == 0 || result[0] is not List<Point3d> points)
                 throw new InvalidOperationException("Kangaroo solver did not return vertex positions.");
 

@@ -243,7 +243,7 @@ namespace DALBENEX_Geo
         /// of its ends. E_adj_ij[i, end, 0/1] gives the node and adjacency slot of member i at each
         /// end.
         /// </summary>
-        public static void Cal_Homonize(List<List<Vector3d>> v_adj_d, List<List<int>> v_adj_e, int[,,] E_adj_ij, List<List<Vector3d>> v_adj_r, ref List<double> N, out List<List<Vector3d>> v_adj_d_, bool ifss)
+        public static void Cal_Harmonize(List<List<Vector3d>> v_adj_d, List<List<int>> v_adj_e, int[,,] E_adj_ij, List<List<Vector3d>> v_adj_r, ref List<double> N, out List<List<Vector3d>> v_adj_d_, bool isSelfStress)
         {
             double fd = 0.0001;
             // All members are read from the original N and written to N_, so update order does not
@@ -256,7 +256,7 @@ namespace DALBENEX_Geo
                 var (v_i0, v_j0) = (E_adj_ij[i, 0, 0], E_adj_ij[i, 0, 1]);
                 var (v_i1, v_j1) = (E_adj_ij[i, 1, 0], E_adj_ij[i, 1, 1]);
 
-                var n__ = N[i];
+                var force = N[i];
 
                 var vi0 = v_adj_d[v_i0][v_j0];
                 var vi1 = v_adj_d[v_i1][v_j1];
@@ -266,32 +266,32 @@ namespace DALBENEX_Geo
 
 
                 // The force vector at each end plus the residual share assigned there.
-                var xi0 = vi0 * n__ + ri0;
-                var xi1 = vi1 * n__ + ri1;
+                var xi0 = vi0 * force + ri0;
+                var xi1 = vi1 * force + ri1;
 
                 // The two end vectors point in opposite directions for a balanced member, so half
                 // their difference averages them along one direction.
-                var dirtt = 0.5 * xi0 - 0.5 * xi1;
-                var v_mm = new Vector3d(dirtt);
-                Utilize.Unitize(ref v_mm);
-                double v__m = dirtt.Length;
+                var direction = 0.5 * xi0 - 0.5 * xi1;
+                var unitDirection = new Vector3d(direction);
+                Utilize.Unitize(ref unitDirection);
+                double magnitude = direction.Length;
                 // Magnitudes below 1e-5 become 0.0001, which keeps every member carrying a nonzero
                 // force.
-                v__m = v__m < 0.00001 ? fd : v__m;
+                magnitude = magnitude < 0.00001 ? fd : magnitude;
                 // if tension, set posi, else, set nega
-                double n_m = n__ > 0 ? v__m : -v__m;
-                double d_m = n__ > 0 ? 1 : -1;
+                double n_m = force > 0 ? magnitude : -magnitude;
+                double d_m = force > 0 ? 1 : -1;
 
                 // update to formdiagram
                 N_[i] = n_m;
-                v_adj_d_[v_i0][v_j0] = v_mm * d_m;
+                v_adj_d_[v_i0][v_j0] = unitDirection * d_m;
                 // The two ends get opposite directions, preserving the member's antisymmetry.
-                v_adj_d_[v_i1][v_j1] = -v_mm * d_m;
+                v_adj_d_[v_i1][v_j1] = -unitDirection * d_m;
             }
 
             // Rescales the new forces so the total absolute force equals the old total. For
             // example, an old total of 10 and a new total of 20 scale every force by 0.5.
-            if (ifss)
+            if (isSelfStress)
             {
                 double i_force = N.Aggregate(0.0, (acc, next) => acc + Math.Abs(next));
                 double new_force = N_.Aggregate(0.0, (acc, next) => acc + Math.Abs(next));

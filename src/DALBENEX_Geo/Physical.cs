@@ -247,7 +247,7 @@ namespace DALBENEX_Geo
             /// Otherwise one step of gap iterations is run. Particles are cleared every call and
             /// indices are reassigned with a 0.0001 merge tolerance.
             /// </summary>
-            public List<object> pip(bool reset, List<IGoal> Goals, int gap)
+            public List<object> Run(bool reset, List<IGoal> Goals, int gap)
             {
                 if (reset) { Reset(); }
                 PS.ClearParticles();

@@ -65,8 +65,7 @@ namespace DALBENEX_Geo
             var v_free_count = V_free.Count;
             // Shifts keys by the free count so they index into V_. With 3 free points, fixed key 0
             // becomes 3.
-            var tempS = S_ff.ToDictionary(pair => pair.Key + v_free_count, pair => pair.Value);
-            S_ff = tempS;
+            S_ff = S_ff.ToDictionary(pair => pair.Key + v_free_count, pair => pair.Value);
             V_ = V_free.Concat(V_fixed).ToList();
         }
         /// <summary>
@@ -128,12 +127,12 @@ namespace DALBENEX_Geo
         }
         public static Vector3d ProjectVec(Vector3d FromVec, Vector3d ToVec)
         {
-            Vector3d uintVector = new Vector3d(ToVec);
-            Utilize.Unitize(ref uintVector);
-            // Evaluates left to right: the dot product of uintVector and FromVec, scaled by
-            // uintVector. This is the projection of FromVec onto the direction of ToVec. A zero
+            Vector3d unitVector = new Vector3d(ToVec);
+            Utilize.Unitize(ref unitVector);
+            // Evaluates left to right: the dot product of unitVector and FromVec, scaled by
+            // unitVector. This is the projection of FromVec onto the direction of ToVec. A zero
             // ToVec gives zero.
-            Vector3d MVec_0 = uintVector * FromVec * uintVector;
+            Vector3d MVec_0 = unitVector * FromVec * unitVector;
             return MVec_0;
         }
 
@@ -202,19 +201,19 @@ namespace DALBENEX_Geo
         /// </summary>
         public static List<List<T>> RebuildMatrix<T, F>(List<List<F>> format, T[] w) where T : IConvertible where F : IConvertible
         {
-            List<List<T>> unacceptance_rec = new List<List<T>>();
+            List<List<T>> rows = new List<List<T>>();
             int counter = 0;
             for (int i = 0; i < format.Count; i++)
             {
-                List<T> temp_rec = new List<T>();
+                List<T> row = new List<T>();
                 for (int j = 0; j < format[i].Count; j++)
                 {
-                    temp_rec.Add(w[counter + j]);
+                    row.Add(w[counter + j]);
                 }
-                unacceptance_rec.Add(temp_rec);
+                rows.Add(row);
                 counter = counter + format[i].Count;
             }
-            return unacceptance_rec;
+            return rows;
         }
         public static Vector3d Multi_db_vec(double a, Vector3d b)
         {
