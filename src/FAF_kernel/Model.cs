@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using FAF.DataStructure;
 using Grasshopper.Kernel;
-using Rhino;
 using Rhino.Geometry;
 
 

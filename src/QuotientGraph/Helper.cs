@@ -55,11 +55,11 @@ namespace QuotientGraph
             foreach (KeyValuePair<int, Dictionary<int, HashSet<int>>> outer in Adj)
             {
                 int fro = outer.Key;
-                Dictionary<int, HashSet<int>> nei = outer.Value;
+                Dictionary<int, HashSet<int>> neighbors = outer.Value;
 
                 stringBuilder.Append($"  {fro} -> ");
 
-                if (nei.Count == 0)
+                if (neighbors.Count == 0)
                 {
                     stringBuilder.AppendLine("<none>");
                     continue;
@@ -67,7 +67,7 @@ namespace QuotientGraph
 
                 List<string> segments = new List<string>();
 
-                foreach (KeyValuePair<int, HashSet<int>> inner in nei)
+                foreach (KeyValuePair<int, HashSet<int>> inner in neighbors)
                 {
                     int to = inner.Key;
                     HashSet<int> ids = inner.Value;

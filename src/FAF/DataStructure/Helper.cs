@@ -20,7 +20,7 @@ namespace FAF.DataStructure
             for (int index_f = 0, i = 0; i < V.Count; i++)
             {
                 // 用于标记是否找到点 v 在 S 中的位置
-                bool flag = false;
+                bool isMatched = false;
 
                 // 在S中查找点v, S中的点是我们设定的固定的点位
                 for (int j = 0; j < S.Count; j++)
@@ -33,13 +33,13 @@ namespace FAF.DataStructure
                         // A node within tol of several supports is fixed once, by the first.
                         S_ff.Add(index_f, S_f[j]);
                         index_f++;
-                        flag = true;
+                        isMatched = true;
                         break;
                     }
                 }
 
                 // 如果没有找到,则将点v添加到自由节点列表
-                if (!flag)
+                if (!isMatched)
                 {
                     V_free.Add(V[i]);
                 }
