@@ -1,5 +1,4 @@
 using NorraVan;
-using FAF_kernel;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 
@@ -88,7 +87,7 @@ public sealed class Constraint_ifdt_vertex_curve : IfdtConstraintComponent {
         if(!TryGetSettings(data, 2, out var s, out var w, out var m) || !TryMatch(ids, curves, "Vertex-on-curve", IsFinite, out var pairs)) return;
         // The Rhino curve is wrapped rather than converted, so curve evaluation stays inside
         // RhinoCommon while the core sees only the projection interface.
-        data.SetDataList(0, pairs.Select(q => new VertexOnCurveConstraint(q.Id, (ICurveProjection3d)new RhinoCurveProjection(q.Value), s, w, m)));
+        data.SetDataList(0, pairs.Select(q => new VertexOnCurveConstraint(q.Id, new RhinoCurveProjection(q.Value), s, w, m)));
     }
     public override Guid ComponentGuid => new("C66FD94E-6CB3-4760-918F-8EE7F70BD45C");
 }

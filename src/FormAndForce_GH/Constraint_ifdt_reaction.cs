@@ -1,5 +1,4 @@
 using Grasshopper.Kernel;
-using Rhino;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;

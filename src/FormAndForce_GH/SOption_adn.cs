@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ADNewtonR.Solvers;
 using ADNewtonR_API;
-using FAF;
 using FAF.DataStructure;
 using FAF_display;
 using FAF_kernel;
@@ -52,7 +51,7 @@ public sealed class SOption_adn : GH_Component
     {
         var rawPenalties = new List<NewtonPenaltyOptions>();
         DA.GetDataList(0, rawPenalties);
-        NewtonPenaltyOptions? penalties = null;
+        NewtonPenaltyOptions? penalties;
         try
         {
             penalties = rawPenalties.Count switch

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FAF_display;
-using Grasshopper.Kernel.Attributes;
 
 namespace FormAndForce_GH;
 

@@ -7,7 +7,6 @@ using FAF.DataStructure;
 using FAF_kernel;
 using Grasshopper.Kernel;
 using QuotientGraph;
-using static FAF_kernel.Sys;
 
 namespace FormAndForce_GH
 {

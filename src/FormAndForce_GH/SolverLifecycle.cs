@@ -5,7 +5,6 @@ using FAF;
 using FAF.DataStructure;
 using FAF_kernel;
 using QuotientGraph;
-using Rhino.Geometry;
 
 namespace FormAndForce_GH;
 

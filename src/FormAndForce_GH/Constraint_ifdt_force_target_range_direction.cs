@@ -1,5 +1,4 @@
 using NorraVan;
-using FAF_kernel;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 
