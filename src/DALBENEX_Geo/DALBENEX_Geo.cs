@@ -163,7 +163,6 @@ namespace DALBENEX_Geo
                                                      List<List<Vector3d>> v_adj_d, 
                                                      List<List<Vector3d>> v_adj_R)
         {
-            double Ratio = ratio;
             Vector3d[] moves_ten = new Vector3d[V.Count];
             Vector3d[] moves_com = new Vector3d[V.Count];
             Parallel.For(0,V.Count,i =>
@@ -191,10 +190,10 @@ namespace DALBENEX_Geo
                 // Zero forces add nothing to the sum, so a node whose only non-positive forces are
                 // zero gets no compression move.
                 if (compressionDensities.Sum() > 0)
-                    moves_com[i] = Ratio * v_adj_R[i][0] / compressionDensities.Sum();
+                    moves_com[i] = ratio * v_adj_R[i][0] / compressionDensities.Sum();
                 else moves_com[i] = Vector3d.Zero;
                 if (tensionDensities.Count > 0)
-                    moves_ten[i] = Ratio * -v_adj_R[i][0] / tensionDensities.Sum();
+                    moves_ten[i] = ratio * -v_adj_R[i][0] / tensionDensities.Sum();
                 else moves_ten[i] = Vector3d.Zero;
             });
             return new List<Vector3d[]> { moves_ten, moves_com };
@@ -209,7 +208,6 @@ namespace DALBENEX_Geo
              List<List<Vector3d>> v_adj_d,
              List<List<Vector3d>> v_adj_r)
         {
-            double Ratio = ratio;
             Vector3d[] moves = new Vector3d[V.Count];
             Parallel.For(0, V.Count, i =>
             {
@@ -241,11 +239,11 @@ namespace DALBENEX_Geo
                 {
                     getAve_p /= k_p;
                     getAve_n /= k_n;
-                    moves[i] = Ratio * (getAve_p.Length > getAve_n.Length ? getAve_p : getAve_n);
+                    moves[i] = ratio * (getAve_p.Length > getAve_n.Length ? getAve_p : getAve_n);
                 }
                 else
                 {
-                    moves[i] = Ratio * getAve_3 / count;
+                    moves[i] = ratio * getAve_3 / count;
                 }
             });
             return moves;

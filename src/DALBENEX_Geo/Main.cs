@@ -943,16 +943,11 @@ namespace DALBENEX_Geo
         /// </summary>
         public static double R_1NetUnit(List<Point3d> V, int ind, Point3d Vi, List<List<int>> v_adj_v, List<List<int>> v_adj_e, List<double> N, List<List<Vector3d>> L)
         {
-            // ns and score do not change the result, which is this single node's residual length.
-            List<int> ns = new List<int>();
-            ns.Add(ind);
-            Vector3d score = Vector3d.Zero;
-            int n = ind;
             Vector3d residual = Vector3d.Zero;
-            for (int j = 0; j < v_adj_v[n].Count; j++)
+            for (int j = 0; j < v_adj_v[ind].Count; j++)
             {
-                double edgeForce = N[v_adj_e[n][j]];
-                Vector3d dr = V[v_adj_v[n][j]] - Vi;
+                double edgeForce = N[v_adj_e[ind][j]];
+                Vector3d dr = V[v_adj_v[ind][j]] - Vi;
                 Utilize.Unitize(ref dr);
                 if (dr.Length == 0)
                 {
@@ -961,14 +956,12 @@ namespace DALBENEX_Geo
                 residual += dr * edgeForce;
             }
 
-            foreach (Vector3d l_i in L[n])
+            foreach (Vector3d l_i in L[ind])
             {
                 residual += l_i;
             }
 
-            score += residual;
-
-            return score.Length;
+            return residual.Length;
         }
 
         /// <summary>
@@ -1259,8 +1252,7 @@ namespace DALBENEX_Geo
             // in X_Array order.
             VectorXD J_T_R = sparseJ.Transpose().Mult(R);
 
-            double[] resJ = J_T_R.GetValues().ToArray();
-            return resJ;
+            return J_T_R.GetValues().ToArray();
         }
 
         /// <summary>

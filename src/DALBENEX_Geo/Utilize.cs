@@ -132,8 +132,7 @@ namespace DALBENEX_Geo
             // Evaluates left to right: the dot product of unitVector and FromVec, scaled by
             // unitVector. This is the projection of FromVec onto the direction of ToVec. A zero
             // ToVec gives zero.
-            Vector3d MVec_0 = unitVector * FromVec * unitVector;
-            return MVec_0;
+            return unitVector * FromVec * unitVector;
         }
 
 
