@@ -141,7 +141,7 @@ namespace DALBENEX_Alg
             DesignTermEvaluator.AttachScales(state);
             double minForce = MinForceFromBounds(options.TensionForceBounds, options.CompressionForceBounds, forceScale, options.Normalize);
             state.Forces = HarmonizationSolver.Solve(state,
-                options.HarmonizationTolerance * EtaScales(options.Eta).Item3, minForce, options.Normalize);
+                options.HarmonizationTolerance * EtaScales(options.Eta).TolFactor, minForce, options.Normalize);
             return StepResult(state, lengthScale, forceScale, options.Normalize,
              GeometryKernels.ResidualNorm(state) * (options.Normalize ? forceScale : 1.0));
         }

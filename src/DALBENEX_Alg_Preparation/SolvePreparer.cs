@@ -42,7 +42,7 @@ internal static class SolvePreparer
         // Edge endpoints are checked, then rewritten to internal indices, so every later edge test
         // compares against freeCount.
         ValidateEdges(dalbenexCase.Edges, vertices.Length);
-        var edges = dalbenexCase.Edges.Select(e => (Start: inverseOrder[e.Item1], End: inverseOrder[e.Item2])).ToArray();
+        var edges = dalbenexCase.Edges.Select(e => (Start: inverseOrder[e.From], End: inverseOrder[e.To])).ToArray();
         var mask = (dalbenexCase.EdgeMask ?? Enumerable.Repeat(true, edges.Length).ToArray()).ToArray();
         if (mask.Length != edges.Length)
         {
