@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using KangarooSolver;
 using static DALBENEX_Geo.Utilize;
 
 namespace DALBENEX_Geo
