@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ADNewtonR.Solvers;
 using ADNewtonR_API;
-using FAF.DataStructure;
 using FAF_display;
 using FAF_kernel;
 using Grasshopper.Kernel;

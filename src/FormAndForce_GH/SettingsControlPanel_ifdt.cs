@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using NorraVan;
 using FAF_display;
 using GH_IO.Serialization;
-using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
