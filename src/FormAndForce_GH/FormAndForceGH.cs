@@ -9,7 +9,6 @@ using FAF_display.Visual;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using QuotientGraph;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Sys = FAF_kernel.Sys;
 using Helper = FAF_kernel.Helper;
